@@ -7,6 +7,8 @@ using System.Text;
 using System.Threading;
 using System.Windows.Forms;
 
+namespace HPUpdate
+{
 internal partial class Module1
 {
 	internal static unsafe int CheckVFDType(char* pDeviceInstanceID, int ulDeviceInstanceIdSize)
@@ -674,4 +676,28 @@ internal partial class Module1
 			return false;
 		}
 	}
+
+	private static readonly System.Diagnostics.Stopwatch started = System.Diagnostics.Stopwatch.StartNew();
+
+	// Milliseconds since the program started, as the C runtime's clock() counts them on Windows.
+	internal static int clock()
+	{
+		return (int)started.ElapsedMilliseconds;
+	}
+
+	internal static void Sleep(uint dwMilliseconds)
+	{
+		Thread.Sleep((int)dwMilliseconds);
+	}
+
+	// The console copies of the update routines report their progress here.
+	internal static void DoProgress(int value, int total)
+	{
+		Console.Write("\r{0} / {1}", value, total);
+		if (value >= total)
+		{
+			Console.WriteLine();
+		}
+	}
+}
 }

@@ -607,6 +607,249 @@ namespace HPUpdate
             }
         }
 
+        private void FileIsLD220()
+        {
+            OpenFirmwareFile(65536);
+        }
+
+        private void FileIsLD960()
+        {
+            OpenFirmwareFile(65536);
+        }
+
+        private void FileIsLM900()
+        {
+            OpenFirmwareFile(524288);
+        }
+
+        private void FileIsTD620()
+        {
+            OpenFirmwareFile(262144);
+        }
+
+        /// <summary>
+        /// Lets the user choose a firmware file; imageSize is the length that the model's update
+        /// routine reads. Cancel changes nothing.
+        /// </summary>
+        private void OpenFirmwareFile(int imageSize)
+        {
+            if (openFileDialog1.ShowDialog() == DialogResult.OK)
+            {
+                LoadFirmwareFile(openFileDialog1.FileName, imageSize);
+            }
+        }
+
+        /// <summary>
+        /// Takes the file when its length is imageSize: its bytes go to unmanaged memory that
+        /// TempBin points at, the labels show it and the update button is enabled. A file of
+        /// another length is refused and nothing changes.
+        /// </summary>
+        private unsafe void LoadFirmwareFile(string fileName, int imageSize)
+        {
+            var data = File.ReadAllBytes(fileName);
+            if (data.Length != imageSize)
+            {
+                MessageBox.Show("This file is not a firmware file for " + DeviceList.Text + ".");
+                return;
+            }
+
+            if (TempBin != null)
+            {
+                Marshal.FreeHGlobal((IntPtr)TempBin);
+            }
+
+            TempBin = (sbyte*)Marshal.AllocHGlobal(imageSize);
+            Marshal.Copy(data, 0, (IntPtr)TempBin, imageSize);
+            FirmwareFile.Text = fileName;
+            ModelUF.Text = DeviceList.Text;
+            FirmwareUF.Text = Path.GetFileNameWithoutExtension(fileName);
+            UpdateVFDfirmware.Enabled = true;
+        }
+
+        /// <summary>
+        /// Flashes the image in TempBin into the selected model with that model's routine. The
+        /// routines pump messages, so the buttons are disabled while it runs.
+        /// </summary>
+        private unsafe void UpdateVFDfirmware_Click(object sender, EventArgs e)
+        {
+            var completed = false;
+            ButtonEnable(bEnable: false);
+            serialPort.BaudRate = 9600;
+            if (DeviceList.SelectedIndex == 0 || DeviceList.SelectedIndex == 2)
+            {
+                // UpdateLD220 queries the device first, so the port is opened for it.
+                if (!serialPort.IsOpen)
+                {
+                    serialPort.Open();
+                }
+
+                UpdateLD220(Encoding.ASCII.GetBytes(DeviceList.SelectedIndex == 0 ? "PID:3524" : "PID:3139"));
+            }
+            else if (DeviceList.SelectedIndex == 1)
+            {
+                int major;
+                Ld960version3serial = int.TryParse(FirmwareCF.Text.Split('.')[0], out major) && major >= 3;
+                if (Ld960version3serial)
+                {
+                    if (UpdateLD960New(TempBin))
+                    {
+                        LD960WritePIDVID();
+                        completed = true;
+                    }
+                }
+                else
+                {
+                    if (!serialPort.IsOpen)
+                    {
+                        serialPort.Open();
+                    }
+
+                    if (UpdateLD960())
+                    {
+                        LD960WritePIDVID();
+                    }
+                }
+            }
+            else if (DeviceList.SelectedIndex == 3)
+            {
+                if (UpdateLM900(TempBin))
+                {
+                    LCM960WritePIDVID();
+                    completed = Downloadunicodedata() && Downloadcodepagelistdata() && Downloadcompoundword();
+                }
+            }
+            else if (DeviceList.SelectedIndex == 4)
+            {
+                if (UpdateLM900(TempBin))
+                {
+                    LCM940WritePIDVID();
+                    completed = true;
+                }
+            }
+            else if (DeviceList.SelectedIndex == 5)
+            {
+                completed = UpdateLM900(TempBin);
+            }
+
+            serialPort.Close();
+            serialPort.BaudRate = 9600;
+            if (completed)
+            {
+                MessageBox.Show("The firmware updated has completed, the device needs to be restarted.");
+            }
+
+            ButtonEnable(bEnable: true);
+        }
+
+        /// <summary>
+        /// Puts into COMPortList the port of each connected display, by model. The ports present
+        /// are the values of SERIALCOMM; each USB device whose Device Parameters name one of them
+        /// is identified by Module1.CheckVFDType from its instance id.
+        /// </summary>
+        private unsafe void Scan()
+        {
+            for (var i = 0; i < COMPortList.Length; i++)
+            {
+                COMPortList[i] = "";
+            }
+
+            string[] ports;
+            using (var serialComm = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"HARDWARE\DEVICEMAP\SERIALCOMM"))
+            {
+                if (serialComm == null)
+                {
+                    return;
+                }
+
+                var names = serialComm.GetValueNames();
+                ports = new string[names.Length];
+                for (var i = 0; i < names.Length; i++)
+                {
+                    ports[i] = serialComm.GetValue(names[i]) as string;
+                }
+            }
+
+            using (var usb = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Enum\USB"))
+            {
+                if (usb == null)
+                {
+                    return;
+                }
+
+                foreach (var hardwareId in usb.GetSubKeyNames())
+                {
+                    using (var device = usb.OpenSubKey(hardwareId))
+                    {
+                        foreach (var instance in device.GetSubKeyNames())
+                        {
+                            using (var parameters = device.OpenSubKey(instance + @"\Device Parameters"))
+                            {
+                                var portName = parameters == null ? null : parameters.GetValue("PortName") as string;
+                                if (portName == null || Array.IndexOf(ports, portName) < 0)
+                                {
+                                    continue;
+                                }
+
+                                var instanceId = @"USB\" + hardwareId + @"\" + instance;
+                                int model;
+                                fixed (char* id = instanceId)
+                                {
+                                    model = Module1.CheckVFDType(id, instanceId.Length);
+                                }
+
+                                if (model >= 0)
+                                {
+                                    COMPortList[model] = portName;
+                                }
+                            }
+                        }
+                    }
+                }
+            }
+        }
+
+        [StructLayout(LayoutKind.Sequential)]
+        private struct DEV_BROADCAST_DEVICEINTERFACE
+        {
+            public int dbcc_size;
+            public int dbcc_devicetype;
+            public int dbcc_reserved;
+            public Guid dbcc_classguid;
+            public short dbcc_name;
+        }
+
+        [DllImport("user32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
+        private static extern IntPtr RegisterDeviceNotification(IntPtr hRecipient, IntPtr NotificationFilter, int Flags);
+
+        [DllImport("user32.dll")]
+        private static extern bool UnregisterDeviceNotification(IntPtr Handle);
+
+        private IntPtr deviceNotification;
+
+        /// <summary>
+        /// Registers hWnd for device-interface notifications of every class (device type 5, the
+        /// type WndProc checks), so that WndProc receives WM_DEVICECHANGE; false unregisters.
+        /// </summary>
+        private void RegisterForDeviceChange(bool register, IntPtr hWnd)
+        {
+            if (register)
+            {
+                var filter = new DEV_BROADCAST_DEVICEINTERFACE();
+                filter.dbcc_size = Marshal.SizeOf(filter);
+                filter.dbcc_devicetype = 5;
+                var buffer = Marshal.AllocHGlobal(filter.dbcc_size);
+                Marshal.StructureToPtr(filter, buffer, false);
+                // 4 is DEVICE_NOTIFY_ALL_INTERFACE_CLASSES with a window handle as recipient.
+                deviceNotification = RegisterDeviceNotification(hWnd, buffer, 4);
+                Marshal.FreeHGlobal(buffer);
+            }
+            else if (deviceNotification != IntPtr.Zero)
+            {
+                UnregisterDeviceNotification(deviceNotification);
+                deviceNotification = IntPtr.Zero;
+            }
+        }
+
         /// <summary>
         /// Also locks the device list and Exit button, because the serial helpers pump messages
         /// during transfers.
