@@ -1,10 +1,13 @@
-/* Stand-in for a serial port's modem lines, preloaded with LD_PRELOAD under Mono.
+/* Stand-in for a serial line on a pseudo-terminal, preloaded with LD_PRELOAD under Mono.
  * Mono's SerialPort sets DTR when it opens a port, and a pseudo-terminal refuses the
  * modem-line ioctls. This library lets TIOCMGET, TIOCMSET, TIOCMBIS and TIOCMBIC succeed on
- * a pseudo-terminal (TIOCMGET reports no lines) and passes every other call through. */
+ * a pseudo-terminal (TIOCMGET reports no lines). On Windows, SerialPort.Read of 0 bytes
+ * returns at once; Mono's first waits for data, without end under the default infinite
+ * ReadTimeout, so such a wait on a pseudo-terminal is answered at once as readable and the
+ * read that follows returns what has arrived. Every other call is passed through. */
 #define _GNU_SOURCE
 #include <dlfcn.h>
-#include <errno.h>
+#include <poll.h>
 #include <stdarg.h>
 #include <sys/ioctl.h>
 #include <sys/stat.h>
@@ -35,4 +38,17 @@ int ioctl(int fd, unsigned long request, ...)
         return 0;
     }
     return real_ioctl(fd, request, arg);
+}
+
+int poll(struct pollfd *fds, nfds_t nfds, int timeout)
+{
+    static int (*real_poll)(struct pollfd *, nfds_t, int);
+
+    if (!real_poll)
+        real_poll = (int (*)(struct pollfd *, nfds_t, int))dlsym(RTLD_NEXT, "poll");
+    if (nfds == 1 && timeout < 0 && fds[0].events == POLLIN && is_pseudo_terminal(fds[0].fd)) {
+        fds[0].revents = POLLIN;
+        return 1;
+    }
+    return real_poll(fds, nfds, timeout);
 }
