@@ -1,6 +1,7 @@
 using System.IO;
 using System.IO.Ports;
 using System.Linq;
+using System.Runtime.InteropServices;
 using System.Windows.Forms;
 using Xunit;
 
@@ -11,7 +12,7 @@ namespace HPUpdate.Tests
         private const string Completed = "The firmware updated has completed, the device needs to be restarted.";
 
         [Fact]
-        public unsafe void AFirmwareFileOfTheModelsSizeIsTaken()
+        public void AFirmwareFileOfTheModelsSizeIsTaken()
         {
             using (new Display(5, "TD1.07"))
             using (var window = new Window())
@@ -21,8 +22,9 @@ namespace HPUpdate.Tests
                 Assert.Equal("IXVEVO TD620 Display", window.Text("ModelUF"));
                 Assert.Equal("firmware-262144", window.Text("FirmwareUF"));
                 Assert.True(window.Get<Button>("UpdateVFDfirmware").Enabled);
-                var tempBin = (sbyte*)System.Reflection.Pointer.Unbox(window.Get<object>("TempBin"));
-                Assert.Equal(image, Enumerable.Range(0, image.Length).Select(i => (byte)tempBin[i]));
+                var tempBin = new byte[image.Length];
+                Marshal.Copy(window.Address("TempBin"), tempBin, 0, tempBin.Length);
+                Assert.Equal(image, tempBin);
             }
         }
 

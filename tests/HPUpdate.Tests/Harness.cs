@@ -6,6 +6,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Reflection.Emit;
 using System.Threading;
 using System.Windows.Forms;
 using HPUpdate;
@@ -103,6 +104,10 @@ namespace HPUpdate.Tests
             Form = new Form1();
             Form.Show();
             Application.DoEvents();
+            // Under Mono and Xvfb each repaint of the visible progress bar waits about 15 ms,
+            // which makes the byte-wise updates take many minutes; hidden, the same handlers run
+            // without repaints.
+            Form.Hide();
         }
 
         public Form1 Form { get; }
@@ -115,6 +120,17 @@ namespace HPUpdate.Tests
         public T Get<T>(string name)
         {
             return (T)typeof(Form1).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Form);
+        }
+
+        // The value of a pointer field, read by IL since Mono's reflection can't box pointers.
+        public IntPtr Address(string name)
+        {
+            var getter = new DynamicMethod("get" + name, typeof(IntPtr), new[] { typeof(Form1) }, typeof(Form1), true);
+            var il = getter.GetILGenerator();
+            il.Emit(OpCodes.Ldarg_0);
+            il.Emit(OpCodes.Ldfld, typeof(Form1).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance));
+            il.Emit(OpCodes.Ret);
+            return (IntPtr)getter.Invoke(null, new object[] { Form });
         }
 
         public string Text(string control)

@@ -6,20 +6,13 @@ namespace HPUpdate.Tests
     public class SettingsTests
     {
         [Fact]
-        public unsafe void SettersAreAnsweredAndTheSettingsBlockHoldsThem()
+        public void SettersAreAnsweredAndTheSettingsBlockHoldsThem()
         {
             using (new Display(3, "010300"))
             using (var window = new Window())
             {
-                Assert.True(window.Form.codepageSetvalue(6));
-                Assert.True(window.Form.commandmodeSetvalue(2));
-                Assert.True(window.Form.messageSetvalue(1, 0, Encoding.ASCII.GetBytes("WELCOME")));
                 var block = new sbyte[248];
-                fixed (sbyte* settings = block)
-                {
-                    Assert.True(window.Form.LCM960_OldVGetSetting(settings, 1.3f));
-                }
-
+                Assert.Equal(new[] { true, true, true, true }, CallSettings(window, block));
                 Assert.Equal(87, block[0]);
                 Assert.Equal(6, block[1]);
                 Assert.Equal(2, block[2]);
@@ -27,20 +20,28 @@ namespace HPUpdate.Tests
         }
 
         [Fact]
-        public unsafe void EverySettingsCallFailsWhenTheDisplayDoesNotAnswer()
+        public void EverySettingsCallFailsWhenTheDisplayDoesNotAnswer()
         {
             using (var display = new Display(3, "010300"))
             using (var window = new Window())
             {
                 display.Freeze();
-                Assert.False(window.Form.codepageSetvalue(6));
-                Assert.False(window.Form.commandmodeSetvalue(2));
-                Assert.False(window.Form.messageSetvalue(1, 0, Encoding.ASCII.GetBytes("WELCOME")));
-                var block = new sbyte[248];
-                fixed (sbyte* settings = block)
+                Assert.Equal(new[] { false, false, false, false }, CallSettings(window, new sbyte[248]));
+            }
+        }
+
+        // Sets code page 6, command mode 2 and message line 1, then reads the settings block.
+        private static unsafe bool[] CallSettings(Window window, sbyte[] block)
+        {
+            fixed (sbyte* settings = block)
+            {
+                return new[]
                 {
-                    Assert.False(window.Form.LCM960_OldVGetSetting(settings, 1.3f));
-                }
+                    window.Form.codepageSetvalue(6),
+                    window.Form.commandmodeSetvalue(2),
+                    window.Form.messageSetvalue(1, 0, Encoding.ASCII.GetBytes("WELCOME")),
+                    window.Form.LCM960_OldVGetSetting(settings, 1.3f),
+                };
             }
         }
     }
