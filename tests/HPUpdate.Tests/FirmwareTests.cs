@@ -2,6 +2,7 @@ using System.IO;
 using System.IO.Ports;
 using System.Linq;
 using System.Runtime.InteropServices;
+using System.Threading;
 using System.Windows.Forms;
 using Xunit;
 
@@ -83,15 +84,18 @@ namespace HPUpdate.Tests
             {
                 window.LoadFirmware(262144, 262144);
                 var progress = window.Get<ProgressBar>("FUprogressBar");
-                window.WhileBusy = () =>
+                var watcher = new Thread(() =>
                 {
-                    if (progress.Value > 10)
+                    while (progress.Value <= 10)
                     {
-                        display.Freeze();
-                        window.WhileBusy = null;
+                        Thread.Sleep(1);
                     }
-                };
+
+                    display.Freeze();
+                });
+                watcher.Start();
                 window.Update();
+                watcher.Join();
                 Assert.DoesNotContain(Completed, window.Messages);
                 Assert.StartsWith("Error has occurred", window.Messages.Last());
                 Assert.True(window.Get<Button>("UpdateVFDfirmware").Enabled);

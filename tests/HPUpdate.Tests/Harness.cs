@@ -114,9 +114,6 @@ namespace HPUpdate.Tests
 
         public List<string> Messages { get; } = new List<string>();
 
-        // Runs on every timer tick, also while a handler of the window is busy.
-        public Action WhileBusy { get; set; }
-
         public T Get<T>(string name)
         {
             return (T)typeof(Form1).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Form);
@@ -179,7 +176,6 @@ namespace HPUpdate.Tests
 
         private void CloseMessageBoxes()
         {
-            WhileBusy?.Invoke();
             foreach (var box in Application.OpenForms.Cast<Form>().Where(f => f.GetType().Name == "MessageBoxForm").ToArray())
             {
                 Messages.Add((string)box.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(box));
