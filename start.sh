@@ -9,15 +9,15 @@ dotnet build src/HPUpdate.csproj -nologo -v q
 if [ $# -gt 0 ]; then
     dotnet build stubs/PoleDisplay/PoleDisplay.csproj -nologo -v q
     coproc DISPLAY_STANDIN { exec mono stubs/PoleDisplay/bin/Debug/net48/PoleDisplay.exe "$@"; }
-    read -r line <&"${DISPLAY_STANDIN[0]}"
+    exec {standin_out}<&"${DISPLAY_STANDIN[0]}"
+    read -r line <&$standin_out
     echo "display stand-in: $line"
     # The stand-in's further lines: the product id and tables it stores, its flash file.
-    sed 's/^/display stand-in: /' <&"${DISPLAY_STANDIN[0]}" &
-    standin_in=${DISPLAY_STANDIN[1]}
+    sed -u 's/^/display stand-in: /' <&$standin_out &
 fi
 mono src/bin/Debug/net48/HPUpdate.exe
-if [ -n "${standin_in:-}" ]; then
+if [ $# -gt 0 ]; then
     # Closing its standard input ends the stand-in, which removes its registration.
-    exec {standin_in}>&-
+    eval "exec ${DISPLAY_STANDIN[1]}>&-"
     wait
 fi

@@ -4,10 +4,11 @@ set -euo pipefail
 cd "$(dirname "$0")"
 source stubs/env.sh
 if [ -z "${DISPLAY:-}" ]; then
-    Xvfb :97 -screen 0 1024x768x24 -nolisten tcp >/dev/null 2>&1 &
+    # Xvfb picks a free display and writes its number to the pipe.
+    exec 3< <(Xvfb -displayfd 1 -screen 0 1024x768x24 -nolisten tcp 2>/dev/null)
     xvfb=$!
     trap 'kill $xvfb' EXIT
-    export DISPLAY=:97
-    sleep 1
+    read -r number <&3
+    export DISPLAY=:$number
 fi
 dotnet test tests/HPUpdate.Tests "$@"
