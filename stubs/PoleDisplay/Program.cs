@@ -558,7 +558,7 @@ internal static class Program
     private const int O_RDWR = 2;
     private const int O_NOCTTY = 0x100;
 
-    [DllImport("libc", SetLastError = true)]
+    [DllImport("libc")]
     private static extern int posix_openpt(int flags);
 
     [DllImport("libc")]
@@ -582,7 +582,7 @@ internal static class Program
     [DllImport("libc")]
     private static extern int tcsetattr(int fd, int optionalActions, byte[] termios);
 
-    [DllImport("libc", SetLastError = true)]
+    [DllImport("libc")]
     private static extern IntPtr read(int fd, byte[] buffer, IntPtr count);
 
     [DllImport("libc")]
