@@ -61,18 +61,22 @@ namespace HPUpdate.Tests
             }
         }
 
-        [Fact]
-        public void LCM960UpdateWritesTheProductIdAndTheFontTables()
+        // Models 3 and 4 write their product id records after the image; model 3 also sends its
+        // font tables.
+        [Theory]
+        [InlineData(3, "3239", "unicode codepage 241 242 243 244")]
+        [InlineData(4, "5039", "")]
+        public void LCMUpdateWritesTheProductIdAndTheFontTables(int model, string pid, string tables)
         {
-            using (var display = new Display(3, "010300", "--pid 0000"))
+            using (var display = new Display(model, "010300", "--pid 0000"))
             using (var window = new Window())
             {
                 var image = window.LoadFirmware(524288, 524288);
                 window.Update();
                 Assert.Equal(new[] { Completed }, window.Messages);
                 AssertFlashed(display, image, 16384, 524288);
-                Assert.True(display.Printed("pid 3239"));
-                Assert.True(new[] { "unicode", "codepage", "241", "242", "243", "244" }.All(t => display.Printed("table " + t)));
+                Assert.True(display.Printed("pid " + pid));
+                Assert.True(tables.Split(new[] { ' ' }, System.StringSplitOptions.RemoveEmptyEntries).All(t => display.Printed("table " + t)));
             }
         }
 
