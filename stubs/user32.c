@@ -1,4 +1,4 @@
-/* Stand-in for the two user32 calls that the program makes under Mono, built as
+/* Stand-in for the user32 call that the program makes under Mono, built as
  * libuser32.so and found through LD_LIBRARY_PATH. Linux has no device notifications to
  * register for, so the registration only hands back a handle; the program rescans when
  * WndProc receives WM_DEVICECHANGE. */
@@ -12,10 +12,4 @@ void *RegisterDeviceNotificationW(void *recipient, void *filter, uint32_t flags)
     (void)filter;
     (void)flags;
     return &registration;
-}
-
-int UnregisterDeviceNotification(void *handle)
-{
-    (void)handle;
-    return 1;
 }

@@ -821,14 +821,9 @@ namespace HPUpdate
         [DllImport("user32.dll", CharSet = CharSet.Unicode)]
         private static extern IntPtr RegisterDeviceNotification(IntPtr hRecipient, IntPtr NotificationFilter, int Flags);
 
-        [DllImport("user32.dll")]
-        private static extern bool UnregisterDeviceNotification(IntPtr Handle);
-
-        private IntPtr deviceNotification;
-
         /// <summary>
         /// Registers hWnd for device-interface notifications of every class (device type 5, the
-        /// type WndProc checks), so that WndProc receives WM_DEVICECHANGE; false unregisters.
+        /// type WndProc checks), so that WndProc receives WM_DEVICECHANGE.
         /// </summary>
         private void RegisterForDeviceChange(bool register, IntPtr hWnd)
         {
@@ -840,13 +835,8 @@ namespace HPUpdate
                 var buffer = Marshal.AllocHGlobal(filter.dbcc_size);
                 Marshal.StructureToPtr(filter, buffer, false);
                 // 4 is DEVICE_NOTIFY_ALL_INTERFACE_CLASSES with a window handle as recipient.
-                deviceNotification = RegisterDeviceNotification(hWnd, buffer, 4);
+                RegisterDeviceNotification(hWnd, buffer, 4);
                 Marshal.FreeHGlobal(buffer);
-            }
-            else if (deviceNotification != IntPtr.Zero)
-            {
-                UnregisterDeviceNotification(deviceNotification);
-                deviceNotification = IntPtr.Zero;
             }
         }
 

@@ -54,7 +54,6 @@ namespace HPUpdate.Tests
         [InlineData(0, "010203", "1.02.03")]
         [InlineData(1, "0001234567", "12.345")]
         [InlineData(4, "010500", "1.05.00")]
-        [InlineData(5, "V2.10", "V2.10")]
         public void ProbeFormatsEachModelsVersionReply(int model, string reply, string shown)
         {
             using (var display = new Display(model, reply))

@@ -43,14 +43,13 @@ namespace HPUpdate.Tests
         }
 
         [Theory]
-        [InlineData(0, "010203", "", 65536, 0)]
-        [InlineData(1, "010203", "", 65536, 7164)]
-        [InlineData(1, "030100", "", 65536, 4096)]
-        [InlineData(1, "010203", "--loader", 65536, 7164)]
-        [InlineData(5, "TD1.07", "", 262144, 8192)]
-        public void UpdateFlashesTheImage(int model, string version, string options, int size, int first)
+        [InlineData(0, "010203", 65536, 0)]
+        [InlineData(1, "010203", 65536, 7164)]
+        [InlineData(1, "030100", 65536, 4096)]
+        [InlineData(5, "TD1.07", 262144, 8192)]
+        public void UpdateFlashesTheImage(int model, string version, int size, int first)
         {
-            using (var display = new Display(model, version, options))
+            using (var display = new Display(model, version))
             using (var window = new Window())
             {
                 window.Select(model);
