@@ -1396,6 +1396,7 @@ namespace HPUpdate
                 array4[1] = 170;
                 var num2 = 64000;
                 FUprogressBar.Maximum = 64512;
+                FUprogressBar.Minimum = 0;
                 FUprogressBar.Value = 0;
                 // Sends 126 blocks of 512 bytes, from offset 64000 down to offset 0. That makes
                 // 126 × 512 = 64512 progress steps, which matches the Maximum set above. Bytes
@@ -3118,6 +3119,7 @@ namespace HPUpdate
                 return false;
             }
 
+            serialPort.Read(array, 0, 1);
             if (!CheckComPortBuffSize(1, 20000, Show: true))
             {
                 serialPort.BaudRate = baudRate;
@@ -3408,7 +3410,7 @@ namespace HPUpdate
                 } while (i2 < array2.Length);
             }
 
-            if (version < 1.3)
+            if (version < 1.3f)
             {
                 if (!CheckComPortBuffSize(109, 3000, Show: false))
                 {

@@ -413,8 +413,8 @@ namespace HPUpdate
             serialPort.BaudRate = 115200;
             serialPort.Write(txBuff, 2, 1);
             var waitmax = clock();
-            // Two separate bytes are awaited here, each with its own 20000 ms limit. Because the
-            // first byte is not read, the second wait ends as soon as any byte is pending.
+            // Two separate bytes are awaited here, each with its own 20000 ms limit. The first
+            // byte is read before the second wait, so that wait ends only when the second comes.
             // Everything received is then drained before data is sent.
             while (true)
             {
@@ -435,6 +435,7 @@ namespace HPUpdate
                 }
             }
 
+            serialPort.ReadByte();
             waitmax = clock();
             while (true)
             {

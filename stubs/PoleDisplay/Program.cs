@@ -321,12 +321,12 @@ internal static class Program
         var table = Next();
         if (table == 204 && Expect(170))
         {
-            Send(170, 170);
+            Ready();
             ReceiveBlocks(8192, "unicode");
         }
         else if (table == 188 && Expect(170))
         {
-            Send(170, 170);
+            Ready();
             ReceiveBlocks(60, "codepage");
         }
         else if (table == 189)
@@ -342,6 +342,17 @@ internal static class Program
         {
             pushedBack = table;
         }
+    }
+
+    // 170 at once, and another once the display is ready for the blocks, half a second later;
+    // what comes in before that is lost.
+    private static void Ready()
+    {
+        Send(170);
+        Thread.Sleep(500);
+        tcflush(master, TCIFLUSH);
+        receivedStart = receivedEnd;
+        Send(170);
     }
 
     private static void ReceiveBlocks(int count, string name)
@@ -557,6 +568,7 @@ internal static class Program
 
     private const int O_RDWR = 2;
     private const int O_NOCTTY = 0x100;
+    private const int TCIFLUSH = 0;
 
     [DllImport("libc")]
     private static extern int posix_openpt(int flags);
@@ -581,6 +593,9 @@ internal static class Program
 
     [DllImport("libc")]
     private static extern int tcsetattr(int fd, int optionalActions, byte[] termios);
+
+    [DllImport("libc")]
+    private static extern int tcflush(int fd, int queueSelector);
 
     [DllImport("libc")]
     private static extern IntPtr read(int fd, byte[] buffer, IntPtr count);

@@ -60,6 +60,26 @@ namespace HPUpdate.Tests
             }
         }
 
+        // A TD620's update leaves the progress bar's minimum at 1; an LD220's update after it
+        // starts the bar at 0.
+        [Fact]
+        public void AnLD220UpdateRunsAfterATD620Update()
+        {
+            using (new Display(5, "TD1.07"))
+            using (var display = new Display(0, "010203"))
+            using (var window = new Window())
+            {
+                window.Select(5);
+                window.LoadFirmware(262144, 262144);
+                window.Update();
+                window.Select(0);
+                var image = window.LoadFirmware(65536, 65536);
+                window.Update();
+                Assert.Equal(new[] { Completed, Completed }, window.Messages);
+                AssertFlashed(display, image, 0, 64512);
+            }
+        }
+
         // Models 3 and 4 write their product id records after the image; model 3 also sends its
         // font tables.
         [Theory]

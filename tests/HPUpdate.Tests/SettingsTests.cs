@@ -16,6 +16,7 @@ namespace HPUpdate.Tests
                 Assert.Equal(87, block[0]);
                 Assert.Equal(6, block[1]);
                 Assert.Equal(2, block[2]);
+                Assert.Equal((sbyte)'W', block[129]);
             }
         }
 
@@ -30,7 +31,8 @@ namespace HPUpdate.Tests
             }
         }
 
-        // Sets code page 6, command mode 2 and message line 1, then reads the settings block.
+        // Sets code page 6, command mode 2 and message line 2, then reads the settings block of a
+        // version 1.3 display.
         private static unsafe bool[] CallSettings(Window window, sbyte[] block)
         {
             fixed (sbyte* settings = block)
@@ -39,7 +41,7 @@ namespace HPUpdate.Tests
                 {
                     window.Form.codepageSetvalue(6),
                     window.Form.commandmodeSetvalue(2),
-                    window.Form.messageSetvalue(1, 0, Encoding.ASCII.GetBytes("WELCOME")),
+                    window.Form.messageSetvalue(2, 0, Encoding.ASCII.GetBytes("WELCOME")),
                     window.Form.LCM960_OldVGetSetting(settings, 1.3f),
                 };
             }
