@@ -173,7 +173,7 @@ internal partial class Module1
 			int offset = 64000;
 			int total = 64512;
 			int sent = 0;
-			DoProgress(0, 64512);
+			DoProgress(sent, total);
 			int block = 0;
 			// 126 blocks of 512 bytes, sent from firmware offset 64000 down to 0 (64000 - 125*512
 			// = 0), for 64512 bytes in all, which matches the progress total.
@@ -247,8 +247,7 @@ internal partial class Module1
 		// Busy-waits and keeps the UI responsive with DoEvents; TimeOut is in the same units as
 		// clock().
 		double start = clock();
-		double limit = TimeOut;
-		while (clock() - start <= limit)
+		while (clock() - start <= TimeOut)
 		{
 			// DoEvents can run other UI handlers again while a transfer is waiting.
 			Application.DoEvents();
@@ -291,7 +290,7 @@ internal partial class Module1
 			byte[] firmware = new byte[65536];
 			// The embedded image is copied over the start of the 64 KiB buffer and any bytes
 			// beyond it stay zero; an image longer than 65536 bytes would overflow the buffer.
-			byte[] jumpFirmware = (byte[])new ComponentResourceManager(typeof(HPUpdate.Form1)).GetObject("HP_v288");
+			byte[] jumpFirmware = (byte[])new ComponentResourceManager(typeof(Form1)).GetObject("HP_v288");
 			if (JumpVersion)
 			{
 				int index = 0;
@@ -373,7 +372,7 @@ internal partial class Module1
 			// after the last looped word and does not reach the total.
 			int total = 14593;
 			int sent = 1;
-			DoProgress(1, 14593);
+			DoProgress(sent, total);
 			// Stale bytes are cleared so the first per-word acknowledgement is not confused with
 			// earlier replies.
 			ClearComPortBuff(serialPort);
@@ -440,8 +439,7 @@ internal partial class Module1
 
 		serialPort.Write(buffer, 0, buffer.Length);
 		double start = clock();
-		double limit = 1000;
-		while (clock() - start <= limit)
+		while (clock() - start <= 1000)
 		{
 			Application.DoEvents();
 			if (serialPort.BytesToRead >= 2)
