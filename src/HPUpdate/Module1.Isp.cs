@@ -98,8 +98,8 @@ namespace HPUpdate
             byte[] cmd = new byte[3];
             int bytesToRead = 0;
             byte[] readArray = new byte[256];
-            byte[] cubeCmd = { 0x01, 0x55, 0xAA };
-            byte[] cubeResp = new byte[1];
+            byte[] pageCommand = { 0x01, 0x55, 0xAA };
+            byte[] response = new byte[1];
             cmd[0] = 0x00;
 
             if (port.IsOpen == false)
@@ -131,7 +131,7 @@ namespace HPUpdate
                     // Every attempt resends the full sequence: the prefix command, the 3-byte
                     // address, then the 256 data bytes. A retry therefore repeats the whole page,
                     // not only the data.
-                    port.Write(cubeCmd, 0, 3);
+                    port.Write(pageCommand, 0, 3);
                     cmd[1] = highAddr;
                     cmd[2] = lowAddr;
                     port.Write(cmd, 0, 3);
@@ -143,10 +143,10 @@ namespace HPUpdate
                     bool received = false;
                     // The poll loop waits up to 3000 ms. Application.DoEvents keeps the form
                     // responsive, since this runs on the UI thread.
-                    var waitmax = clock();
+                    var waitStart = clock();
                     while (true)
                     {
-                        if (clock() - waitmax > 3000)
+                        if (clock() - waitStart > 3000)
                         {
                             break;
                         }
@@ -159,8 +159,8 @@ namespace HPUpdate
                     }
                     if (received)
                     {
-                        port.Read(cubeResp, 0, 1);
-                        if (cubeResp[0] == 0xAA)
+                        port.Read(response, 0, 1);
+                        if (response[0] == 0xAA)
                         {
                             break;
                         }
@@ -197,18 +197,18 @@ namespace HPUpdate
             // time after the previous step before the query is sent.
             Sleep(1000);
             serialPort.BaudRate = 9600;
-            byte[] cube = new byte[3];
-            byte[] cubeResp = new byte[4];
+            byte[] query = new byte[3];
+            byte[] response = new byte[4];
             // Each record has the same 13-byte header, followed by a selector byte (0x00 to 0x03)
             // and an ASCII payload. The pattern and interface-type payloads end in a 0x00 byte,
             // while the two ID payloads do not.
-            byte[] cmd1 = { 0x1D, (byte)'H', (byte)'L', (byte)'A', (byte)'B', (byte)'A', (byte)'U', 0x20, (byte)'l', (byte)'a', (byte)'b', (byte)'a', (byte)'u', 0x00, (byte)'0', (byte)'3', (byte)'F', (byte)'0' };//VIP
-            byte[] cmd2 = { 0x1D, (byte)'H', (byte)'L', (byte)'A', (byte)'B', (byte)'A', (byte)'U', 0x20, (byte)'l', (byte)'a', (byte)'b', (byte)'a', (byte)'u', 0x01, (byte)'0', (byte)'B', (byte)'3', (byte)'9' };//PIP
+            byte[] cmd1 = { 0x1D, (byte)'H', (byte)'L', (byte)'A', (byte)'B', (byte)'A', (byte)'U', 0x20, (byte)'l', (byte)'a', (byte)'b', (byte)'a', (byte)'u', 0x00, (byte)'0', (byte)'3', (byte)'F', (byte)'0' };//VID
+            byte[] cmd2 = { 0x1D, (byte)'H', (byte)'L', (byte)'A', (byte)'B', (byte)'A', (byte)'U', 0x20, (byte)'l', (byte)'a', (byte)'b', (byte)'a', (byte)'u', 0x01, (byte)'0', (byte)'B', (byte)'3', (byte)'9' };//PID
             byte[] cmd3 = { 0x1D, (byte)'H', (byte)'L', (byte)'A', (byte)'B', (byte)'A', (byte)'U', 0x20, (byte)'l', (byte)'a', (byte)'b', (byte)'a', (byte)'u', 0x02, (byte)'L', (byte)'D', (byte)'9', (byte)'6', (byte)'0', 0x00 };//Pattern
             byte[] cmd4 = { 0x1D, (byte)'H', (byte)'L', (byte)'A', (byte)'B', (byte)'A', (byte)'U', 0x20, (byte)'l', (byte)'a', (byte)'b', (byte)'a', (byte)'u', 0x03, (byte)'L', (byte)'A', (byte)'B', (byte)'A', (byte)'U', 0x20, (byte)'P', (byte)'O', (byte)'S', 0x20, (byte)'L', (byte)'C', (byte)'D', 0x00 };//Interface type
             string ResponsePID;
             string PID = "PID:0B39";
-            cube[0] = 0x1D; cube[1] = (byte)'I'; cube[2] = (byte)0x2;
+            query[0] = 0x1D; query[1] = (byte)'I'; query[2] = 0x2;
 
             if (serialPort.IsOpen == false)
             {
@@ -222,14 +222,14 @@ namespace HPUpdate
                 serialPort.Read(InBuffer, 0, bytesToRead);
             }
 
-            serialPort.Write(cube, 0, 3);
+            serialPort.Write(query, 0, 3);
             ResponsePID = "";
 
             bool received = false;
-            var waitmax = clock();
+            var waitStart = clock();
             while (true)
             {
-                if (clock() - waitmax > 1000)
+                if (clock() - waitStart > 1000)
                 {
                     break;
                 }
@@ -259,10 +259,10 @@ namespace HPUpdate
                 serialPort.Write(cmd3, 0, cmd3.Length);
                 serialPort.Write(cmd4, 0, cmd4.Length);
                 bool written = false;
-                var waitmax1 = clock();
+                var recordsWaitStart = clock();
                 while (true)
                 {
-                    if (clock() - waitmax1 > 2000)
+                    if (clock() - recordsWaitStart > 2000)
                     {
                         break;
                     }
@@ -277,7 +277,7 @@ namespace HPUpdate
                 }
                 if (written)
                 {
-                    serialPort.Read(cubeResp, 0, 4);
+                    serialPort.Read(response, 0, 4);
                 }
                 else
                 {
@@ -349,21 +349,21 @@ namespace HPUpdate
                     // The closing command is written only after every page succeeded. Success
                     // depends on a single 0xAA byte arriving within 2000 ms. This branch leaves
                     // the port open.
-                    byte[] cube = new byte[3];
-                    byte[] cubeResp = new byte[1];
-                    cube[0] = 0x05;
-                    cube[1] = 0x55;
-                    cube[2] = 0xAA;
+                    byte[] finishCommand = new byte[3];
+                    byte[] response = new byte[1];
+                    finishCommand[0] = 0x05;
+                    finishCommand[1] = 0x55;
+                    finishCommand[2] = 0xAA;
 
                     if (serialPort.IsOpen == false)
                     {
                         serialPort.Open();
                     }
-                    serialPort.Write(cube, 0, 3);
+                    serialPort.Write(finishCommand, 0, 3);
                     if (CheckComPortBuffSize(serialPort, 1, 2000, true) == true)
                     {
-                        serialPort.Read(cubeResp, 0, 1);
-                        return (cubeResp[0] == 0xAA) ? true : false;
+                        serialPort.Read(response, 0, 1);
+                        return response[0] == 0xAA;
                     }
                     return false;
                 }
@@ -380,10 +380,10 @@ namespace HPUpdate
         {
             byte[] txBuff = new byte[3];
             int bytesToRead = 0;
-            var t1 = serialPort.BaudRate;
+            var baudRate = serialPort.BaudRate;
 
             var resources = new System.ComponentModel.ComponentResourceManager(typeof(Form1));
-            byte[] Codepagelistdata = (byte[])resources.GetObject("codepagelistdata");
+            byte[] codepageListData = (byte[])resources.GetObject("codepagelistdata");
 
             txBuff[0] = 0x1C;
             txBuff[1] = 0xBC;
@@ -412,16 +412,16 @@ namespace HPUpdate
             Sleep(800);
             serialPort.BaudRate = 115200;
             serialPort.Write(txBuff, 2, 1);
-            var waitmax = clock();
+            var waitStart = clock();
             // Two separate bytes are awaited here, each with its own 20000 ms limit. The first
             // byte is read before the second wait, so that wait ends only when the second comes.
             // Everything received is then drained before data is sent.
             while (true)
             {
-                if (clock() - waitmax > 20000)
+                if (clock() - waitStart > 20000)
                 {
                     Console.WriteLine("Connecting Error !");
-                    serialPort.BaudRate = t1;
+                    serialPort.BaudRate = baudRate;
                     if (serialPort.IsOpen == true)
                     {
                         serialPort.Close();
@@ -436,13 +436,13 @@ namespace HPUpdate
             }
 
             serialPort.ReadByte();
-            waitmax = clock();
+            waitStart = clock();
             while (true)
             {
-                if (clock() - waitmax > 20000)
+                if (clock() - waitStart > 20000)
                 {
                     Console.WriteLine("Connecting Error !");
-                    serialPort.BaudRate = t1;
+                    serialPort.BaudRate = baudRate;
                     if (serialPort.IsOpen == true)
                     {
                         serialPort.Close();
@@ -464,18 +464,18 @@ namespace HPUpdate
             }
 
             Sleep(200);
-            int i1 = 0;
-            byte[] cubeResp = new byte[1];
+            int offset = 0;
+            byte[] response = new byte[1];
             while (true)
             {
-                serialPort.Write(Codepagelistdata, i1, 256);
-                waitmax = clock();
+                serialPort.Write(codepageListData, offset, 256);
+                waitStart = clock();
                 while (true)
                 {
-                    if (clock() - waitmax > 15000)
+                    if (clock() - waitStart > 15000)
                     {
                         Console.WriteLine("Connecting Error !");
-                        serialPort.BaudRate = t1;
+                        serialPort.BaudRate = baudRate;
                         if (serialPort.IsOpen == true)
                         {
                             serialPort.Close();
@@ -490,14 +490,14 @@ namespace HPUpdate
                 }
                 // The acknowledge byte is read only to consume it. Its value is not checked, so
                 // only a timeout can stop the transfer.
-                serialPort.Read(cubeResp, 0, 1);
-                i1 = i1 + 256;
-                if (i1 >= 15360)
+                serialPort.Read(response, 0, 1);
+                offset = offset + 256;
+                if (offset >= 15360)
                 {
                     break;
                 }
             }
-            serialPort.BaudRate = t1;
+            serialPort.BaudRate = baudRate;
             if (serialPort.IsOpen == true)
             {
                 serialPort.Close();
@@ -517,16 +517,16 @@ namespace HPUpdate
             int i;
             int k;
             byte[] txBuff = new byte[4];
-            var t1 = serialPort.BaudRate;
+            var baudRate = serialPort.BaudRate;
             // The resource arrays are patched in place below. The manager is created on each call,
             // so each call starts from newly loaded arrays.
             var resources = new System.ComponentModel.ComponentResourceManager(typeof(Form1));
-            byte[] cubeResp = new byte[1];
-            byte[] takeArr = null;
+            byte[] response = new byte[1];
+            byte[] tableData = null;
             byte[] COMPOUND_JP = (byte[])resources.GetObject("CP-932");
             byte[] COMPOUND_GB = (byte[])resources.GetObject("CP-936");
             byte[] COMPOUND_KR = (byte[])resources.GetObject("CP-949");
-            byte[] COMPOUND_TH = (byte[])resources.GetObject("CP-950");
+            byte[] COMPOUND_TW = (byte[])resources.GetObject("CP-950");
             txBuff[0] = 0x1C;
             txBuff[1] = 0xBD;
             txBuff[2] = 0x00;
@@ -539,19 +539,19 @@ namespace HPUpdate
                     case 0:
                         {
                             txBuff[2] = 0xF1;
-                            takeArr = COMPOUND_TH;
+                            tableData = COMPOUND_TW;
                             // Offset 48896 is 191 * 256, the start of the last block. The trailer
                             // written there is the table byte, 0x0D, and the six name characters
                             // at 48898 through 48903. One more byte follows at 48904 (5 + 48899).
-                            COMPOUND_TH[48896] = 0xF1;
-                            COMPOUND_TH[48897] = 0x0D;
+                            COMPOUND_TW[48896] = 0xF1;
+                            COMPOUND_TW[48897] = 0x0D;
                             string s1 = "CP-950";
                             for (i = 0; i < s1.Length; i++)
                             {
-                                COMPOUND_TH[i + 48898] = (byte)s1[i];
+                                COMPOUND_TW[i + 48898] = (byte)s1[i];
                                 if (i == s1.Length - 1)
                                 {
-                                    COMPOUND_TH[i + 48899] = 0x0A;
+                                    COMPOUND_TW[i + 48899] = 0x0A;
                                 }
                             }
                             break;
@@ -560,7 +560,7 @@ namespace HPUpdate
                     case 1:
                         {
                             txBuff[2] = 0xF2;
-                            takeArr = COMPOUND_GB;
+                            tableData = COMPOUND_GB;
                             COMPOUND_GB[48896] = 0xF2;
                             COMPOUND_GB[48897] = 0x0D;
                             string s2 = "CP-936";
@@ -578,7 +578,7 @@ namespace HPUpdate
                     case 2:
                         {
                             txBuff[2] = 0xF3;
-                            takeArr = COMPOUND_KR;
+                            tableData = COMPOUND_KR;
                             COMPOUND_KR[48896] = 0xF3;
                             COMPOUND_KR[48897] = 0x0D;
                             string s3 = "CP-949";
@@ -596,7 +596,7 @@ namespace HPUpdate
                     case 3:
                         {
                             txBuff[2] = 0xF4;
-                            takeArr = COMPOUND_JP;
+                            tableData = COMPOUND_JP;
                             COMPOUND_JP[48896] = 0xF4;
                             COMPOUND_JP[48897] = 0x0D;
                             string s = "CP-932";
@@ -629,10 +629,10 @@ namespace HPUpdate
                 serialPort.BaudRate = 115200;
                 serialPort.Write(txBuff, 3, 1);
                 bool responded = false;
-                var waitmax = clock();
+                var waitStart = clock();
                 while (true)
                 {
-                    if (clock() - waitmax > 3000)
+                    if (clock() - waitStart > 3000)
                     {
                         break;
                     }
@@ -652,7 +652,7 @@ namespace HPUpdate
                     serialPort.Write(txBuff, 3, 1);
                     if (!CheckComPortBuffSize(serialPort, 1, 3000, true))
                     {
-                        serialPort.BaudRate = t1;
+                        serialPort.BaudRate = baudRate;
                         if (serialPort.IsOpen == true)
                         {
                             serialPort.Close();
@@ -662,7 +662,7 @@ namespace HPUpdate
                 }
                 if (!CheckComPortBuffSize(serialPort, 1, 2000, true))
                 {
-                    serialPort.BaudRate = t1;
+                    serialPort.BaudRate = baudRate;
                     if (serialPort.IsOpen == true)
                     {
                         serialPort.Close();
@@ -674,21 +674,21 @@ namespace HPUpdate
                 ClearComPortBuff(serialPort);
                 for (i = 0; i < 192; i++)
                 {
-                    serialPort.Write(takeArr, i * 256, 256);
+                    serialPort.Write(tableData, i * 256, 256);
                     if (!CheckComPortBuffSize(serialPort, 1, 2000, true))
                     {
-                        serialPort.BaudRate = t1;
+                        serialPort.BaudRate = baudRate;
                         if (serialPort.IsOpen == true)
                         {
                             serialPort.Close();
                         }
                         return false;
                     }
-                    serialPort.Read(cubeResp, 0, 1);
+                    serialPort.Read(response, 0, 1);
                 }
                 // The baud rate is restored and the port closed after each table. The next table
                 // reopens the port and repeats the full handshake from the caller's rate.
-                serialPort.BaudRate = t1;
+                serialPort.BaudRate = baudRate;
                 if (serialPort.IsOpen == true)
                 {
                     serialPort.Close();
@@ -709,10 +709,10 @@ namespace HPUpdate
             byte[] txBuff = new byte[3];
             int bytesToRead;
             int i;
-            var t1 = serialPort.BaudRate;
+            var baudRate = serialPort.BaudRate;
             var resources = new System.ComponentModel.ComponentResourceManager(typeof(Form1));
-            byte[] cubeResp = new byte[1];
-            byte[] Downloadunicodedata = (byte[])resources.GetObject("Unicode_16x16_106");
+            byte[] response = new byte[1];
+            byte[] unicodeData = (byte[])resources.GetObject("Unicode_16x16_106");
             txBuff[0] = 0x1C;
             txBuff[1] = 0xCC;
             txBuff[2] = 0xAA;
@@ -739,12 +739,12 @@ namespace HPUpdate
             serialPort.Write(txBuff, 2, 1);
             // The first reply must arrive within 15000 ms. The second gets up to 30000 ms, which
             // leaves room for a longer device-side step before the data starts.
-            var waitmax = clock();
+            var waitStart = clock();
             while (true)
             {
-                if (clock() - waitmax > 15000)
+                if (clock() - waitStart > 15000)
                 {
-                    serialPort.BaudRate = t1;
+                    serialPort.BaudRate = baudRate;
                     if (serialPort.IsOpen == true)
                     {
                         serialPort.Close();
@@ -755,13 +755,13 @@ namespace HPUpdate
                 if (serialPort.BytesToRead >= 1) { break; }
             }
 
-            serialPort.Read(cubeResp, 0, 1);
-            waitmax = clock();
+            serialPort.Read(response, 0, 1);
+            waitStart = clock();
             while (true)
             {
-                if (clock() - waitmax > 30000)
+                if (clock() - waitStart > 30000)
                 {
-                    serialPort.BaudRate = t1;
+                    serialPort.BaudRate = baudRate;
                     if (serialPort.IsOpen == true)
                     {
                         serialPort.Close();
@@ -778,16 +778,16 @@ namespace HPUpdate
                 serialPort.Read(InBuffer, 0, bytesToRead);
             }
             Sleep(200);
-            int i1 = 0;
+            int offset = 0;
             while (true)
             {
-                serialPort.Write(Downloadunicodedata, i1, 256);
-                waitmax = clock();
+                serialPort.Write(unicodeData, offset, 256);
+                waitStart = clock();
                 while (true)
                 {
-                    if (clock() - waitmax > 15000)
+                    if (clock() - waitStart > 15000)
                     {
-                        serialPort.BaudRate = t1;
+                        serialPort.BaudRate = baudRate;
                         if (serialPort.IsOpen == true)
                         {
                             serialPort.Close();
@@ -797,11 +797,11 @@ namespace HPUpdate
                     Application.DoEvents();
                     if (serialPort.BytesToRead >= 1) { break; }
                 }
-                serialPort.Read(cubeResp, 0, 1);
-                i1 = i1 + 256;
-                if (i1 >= 2097152) { break; }
+                serialPort.Read(response, 0, 1);
+                offset = offset + 256;
+                if (offset >= 2097152) { break; }
             }
-            serialPort.BaudRate = t1;
+            serialPort.BaudRate = baudRate;
             if (serialPort.IsOpen == true)
             {
                 serialPort.Close();
@@ -824,8 +824,8 @@ namespace HPUpdate
             int j;
 
             byte[] readArray = new byte[256];
-            byte[] cubeCmd = { 0x01, 0x55, 0xAA };
-            byte[] cubeResp = new byte[1];
+            byte[] pageCommand = { 0x01, 0x55, 0xAA };
+            byte[] response = new byte[1];
             // The progress totals are one initial step plus one per page: 1 + 1984 = 1985, or 1 +
             // 992 = 993 for TD620.
             int maxProgress = 1985;
@@ -850,14 +850,14 @@ namespace HPUpdate
                 for (var m = 262016 - 128; m > 7936; m = m - 256)
                 {
                     short retry = 0;
-                    var firmware = (byte)(m >> 16);
+                    var upperAddr = (byte)(m >> 16);
                     byte highAddr = (byte)(m >> 8);
                     byte lowAddr = (byte)m;
                     sbyte* buffOffset = buff + m;
                     while (true)
                     {
-                        port.Write(cubeCmd, 0, 3);
-                        txBuff[0] = firmware;
+                        port.Write(pageCommand, 0, 3);
+                        txBuff[0] = upperAddr;
                         txBuff[1] = highAddr;
                         txBuff[2] = lowAddr;
                         port.Write(txBuff, 0, 3);
@@ -867,10 +867,10 @@ namespace HPUpdate
                         }
                         port.Write(readArray, 0, 256);
                         bool received = false;
-                        var waitmax = clock();
+                        var waitStart = clock();
                         while (true)
                         {
-                            if (clock() - waitmax > 3000)
+                            if (clock() - waitStart > 3000)
                             {
                                 break;
                             }
@@ -883,8 +883,8 @@ namespace HPUpdate
                         }
                         if (received)
                         {
-                            port.Read(cubeResp, 0, 1);
-                            if (cubeResp[0] == 0xAA)
+                            port.Read(response, 0, 1);
+                            if (response[0] == 0xAA)
                             {
                                 break;
                             }
@@ -911,14 +911,14 @@ namespace HPUpdate
                 for (var m = 524032; m > (16128); m = m - 256)
                 {
                     short retry = 0;
-                    var firmware = (byte)(m >> 16);
+                    var upperAddr = (byte)(m >> 16);
                     byte highAddr = (byte)(m >> 8);
                     byte lowAddr = (byte)m;
                     sbyte* buffOffset = buff + m;
                     while (true)
                     {
-                        port.Write(cubeCmd, 0, 3);
-                        txBuff[0] = firmware;
+                        port.Write(pageCommand, 0, 3);
+                        txBuff[0] = upperAddr;
                         txBuff[1] = highAddr;
                         txBuff[2] = lowAddr;
                         port.Write(txBuff, 0, 3);
@@ -928,10 +928,10 @@ namespace HPUpdate
                         }
                         port.Write(readArray, 0, 256);
                         bool received = false;
-                        var waitmax = clock();
+                        var waitStart = clock();
                         while (true)
                         {
-                            if (clock() - waitmax > 3000)
+                            if (clock() - waitStart > 3000)
                             {
                                 break;
                             }
@@ -944,8 +944,8 @@ namespace HPUpdate
                         }
                         if (received)
                         {
-                            port.Read(cubeResp, 0, 1);
-                            if (cubeResp[0] == 0xAA)
+                            port.Read(response, 0, 1);
+                            if (response[0] == 0xAA)
                             {
                                 break;
                             }
@@ -980,7 +980,7 @@ namespace HPUpdate
             byte[] txBuff = new byte[15] {0x00,0x00,0x1D,0x49,0x80,
                 (byte)'L',(byte)'A',(byte)'B',(byte)'A',(byte)'U',(byte)'L',(byte)'A',(byte)'B',(byte)'A',(byte)'U'};
             int bytesToRead;
-            byte[] cubeResp = new byte[1];
+            byte[] response = new byte[1];
             if (port.IsOpen == false)
             {
                 port.Open();
@@ -992,10 +992,10 @@ namespace HPUpdate
                 port.Read(InBuffer, 0, bytesToRead);
             }
             port.Write(txBuff, 0, txBuff.Length);
-            var waitmax = clock();
+            var waitStart = clock();
             while (true)
             {
-                if (clock() - waitmax > 2000)
+                if (clock() - waitStart > 2000)
                 {
                     Console.WriteLine("Connecting Error !");
                     port.Close();
@@ -1010,9 +1010,9 @@ namespace HPUpdate
                 }
             }
 
-            port.Read(cubeResp, 0, 1);
+            port.Read(response, 0, 1);
 
-            if (cubeResp[0] == 0xAA)
+            if (response[0] == 0xAA)
             {
                 port.Close();
                 functionReturnValue = true;
@@ -1038,8 +1038,8 @@ namespace HPUpdate
             bool functionReturnValue = false;
             byte[] txBuff = new byte[5];
             int bytesToRead;
-            byte[] cubeResp = new byte[1];
-            var maxRetry = 0;
+            byte[] response = new byte[1];
+            var acknowledged = 0;
 
             txBuff[0] = 0x00;
             txBuff[1] = 0x00;
@@ -1068,10 +1068,10 @@ namespace HPUpdate
             {
                 // The timer restarts for each expected byte, so the total wait can reach
                 // finalCount * 5000 ms.
-                var waitmax = clock();
+                var waitStart = clock();
                 while (true)
                 {
-                    if (clock() - waitmax > 5000)
+                    if (clock() - waitStart > 5000)
                     {
                         Console.WriteLine("Connecting Error !");
                         port.Close();
@@ -1085,16 +1085,16 @@ namespace HPUpdate
                     }
                 }
 
-                port.Read(cubeResp, 0, 1);
-                if (cubeResp[0] != 0xAA)
+                port.Read(response, 0, 1);
+                if (response[0] != 0xAA)
                 {
                     port.Close();
                     Console.WriteLine("Device erase command response error.");
                     functionReturnValue = false;
                     return functionReturnValue;
                 }
-                ++maxRetry;
-                if (maxRetry >= finalCount)
+                ++acknowledged;
+                if (acknowledged >= finalCount)
                 {
                     break;
                 }
@@ -1114,17 +1114,15 @@ namespace HPUpdate
         {
             Sleep(1000);
             serialPort.BaudRate = 9600;
-            byte[] cube = new byte[3];
-            byte[] cubeResp = new byte[4];
-            byte[] cmd1 = { 0x1D, (byte)'H', (byte)'L', (byte)'A', (byte)'B', (byte)'A', (byte)'U', (byte)' ', (byte)'l', (byte)'a', (byte)'b', (byte)'a', (byte)'u', (byte)'\x00', (byte)'0', (byte)'3', (byte)'F', (byte)'0' };//VIP
-            byte[] cmd2 = { 0x1D, (byte)'H', (byte)'L', (byte)'A', (byte)'B', (byte)'A', (byte)'U', (byte)' ', (byte)'l', (byte)'a', (byte)'b', (byte)'a', (byte)'u', (byte)'\x01', (byte)'3', (byte)'2', (byte)'3', (byte)'9' };//PIP
+            byte[] query = new byte[3];
+            byte[] response = new byte[4];
+            byte[] cmd1 = { 0x1D, (byte)'H', (byte)'L', (byte)'A', (byte)'B', (byte)'A', (byte)'U', (byte)' ', (byte)'l', (byte)'a', (byte)'b', (byte)'a', (byte)'u', (byte)'\x00', (byte)'0', (byte)'3', (byte)'F', (byte)'0' };//VID
+            byte[] cmd2 = { 0x1D, (byte)'H', (byte)'L', (byte)'A', (byte)'B', (byte)'A', (byte)'U', (byte)' ', (byte)'l', (byte)'a', (byte)'b', (byte)'a', (byte)'u', (byte)'\x01', (byte)'3', (byte)'2', (byte)'3', (byte)'9' };//PID
             byte[] cmd3 = { 0x1D, (byte)'H', (byte)'L', (byte)'A', (byte)'B', (byte)'A', (byte)'U', (byte)' ', (byte)'l', (byte)'a', (byte)'b', (byte)'a', (byte)'u', (byte)'\x02', (byte)'L', (byte)'C', (byte)'M', (byte)'9', (byte)'6', (byte)'0', (byte)'\x00' };//Pattern
             byte[] cmd4 = { 0x1D, (byte)'H', (byte)'L', (byte)'A', (byte)'B', (byte)'A', (byte)'U', (byte)' ', (byte)'l', (byte)'a', (byte)'b', (byte)'a', (byte)'u', 0x03, (byte)'L', (byte)'A', (byte)'B', (byte)'A', (byte)'U', (byte)' ', (byte)'P', (byte)'O', (byte)'S', (byte)' ', (byte)'L', (byte)'C', (byte)'D', (byte)'\x00' };//Interface type
             string ResponsePID;
             string PID = "PID:3239";
-            // '\x002' is the character with code 2, so this query is the same byte sequence as in
-            // LD960WritePIDVID.
-            cube[0] = 0x1D; cube[1] = (byte)'I'; cube[2] = (byte)'\x002';
+            query[0] = 0x1D; query[1] = (byte)'I'; query[2] = 0x2;
 
 
             if (serialPort.IsOpen == false)
@@ -1139,14 +1137,14 @@ namespace HPUpdate
                 serialPort.Read(InBuffer, 0, bytesToRead);
             }
 
-            serialPort.Write(cube, 0, 3);
+            serialPort.Write(query, 0, 3);
             ResponsePID = "";
 
             bool received = false;
-            var waitmax = clock();
+            var waitStart = clock();
             while (true)
             {
-                if (clock() - waitmax > 1000)
+                if (clock() - waitStart > 1000)
                 {
                     break;
                 }
@@ -1173,10 +1171,10 @@ namespace HPUpdate
                 serialPort.Write(cmd3, 0, cmd3.Length);
                 serialPort.Write(cmd4, 0, cmd4.Length);
                 bool written = false;
-                var waitmax1 = clock();
+                var recordsWaitStart = clock();
                 while (true)
                 {
-                    if (clock() - waitmax1 > 2000)
+                    if (clock() - recordsWaitStart > 2000)
                     {
                         break;
                     }
@@ -1189,7 +1187,7 @@ namespace HPUpdate
                 }
                 if (written)
                 {
-                    serialPort.Read(cubeResp, 0, 4);
+                    serialPort.Read(response, 0, 4);
                 }
                 else
                 {
