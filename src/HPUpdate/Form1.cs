@@ -101,8 +101,7 @@ namespace HPUpdate
             base.WndProc(ref m);
             if (m.Msg == 537)
             {
-                var wParam = m.WParam;
-                int eventType = wParam.ToInt32();
+                int eventType = m.WParam.ToInt32();
                 if (eventType != 32768)
                 {
                     if (eventType == 32772 && Marshal.ReadInt32(m.LParam, 4) == 5)
@@ -314,8 +313,7 @@ namespace HPUpdate
             this.label7.TabIndex = 89;
             this.label7.Text = "Firmware update file:";
             this.openFileDialog1.FileName = "openFileDialog1";
-            var controlColor = SystemColors.Control;
-            this.FirmwareFile.BackColor = controlColor;
+            this.FirmwareFile.BackColor = SystemColors.Control;
             this.FirmwareFile.Enabled = false;
             this.FirmwareFile.Font = new System.Drawing.Font("Microsoft Sans Serif", 8.25f);
             this.FirmwareFile.Location = new Point(9, 128);
@@ -375,10 +373,9 @@ namespace HPUpdate
             Ld960version3serial = false;
             LCM960ISPFlag = false;
             COMPortList = new string[6] { "", "", "", "", "", "" };
-            var argwHwnd = Handle;
             // Reading Handle creates the window handle if needed, so registration gets a valid
             // handle here.
-            RegisterForDeviceChange(true, argwHwnd);
+            RegisterForDeviceChange(true, Handle);
             Scan();
             var num = 0;
             while (true)
@@ -486,8 +483,7 @@ namespace HPUpdate
                 array[5] = 49;
                 array[6] = 51;
                 array[7] = 57;
-                var argpid = array;
-                GetInformation(argpid);
+                GetInformation(array);
             }
             else if (DeviceList.SelectedIndex == 3)
             {
@@ -501,7 +497,6 @@ namespace HPUpdate
                 array2[5] = 50;
                 array2[6] = 51;
                 array2[7] = 57;
-                var array3 = array2;
                 serialPort.BaudRate = 115200;
                 // Indices 3 and 4 first look for a running bootloader at 115200. If one answers,
                 // only LCM960ISPFlag is set and no version is read, so FirmwareCF stays "Unknown".
@@ -524,9 +519,8 @@ namespace HPUpdate
                     array4[1] = 0;
                     array4[2] = 0;
                     array4[3] = 0;
-                    var array5 = array4;
-                    ComPortWrite(array5, 0, 4);
-                    GetInformation(array3);
+                    ComPortWrite(array4, 0, 4);
+                    GetInformation(array2);
                 }
             }
             else if (DeviceList.SelectedIndex == 4)
@@ -541,7 +535,6 @@ namespace HPUpdate
                 array6[5] = 48;
                 array6[6] = 51;
                 array6[7] = 57;
-                var array7 = array6;
                 serialPort.BaudRate = 115200;
                 if (Ispbootloaderconfirm(serialPort, flag: false))
                 {
@@ -562,9 +555,8 @@ namespace HPUpdate
                     array8[1] = 0;
                     array8[2] = 0;
                     array8[3] = 0;
-                    var array9 = array8;
-                    ComPortWrite(array9, 0, 4);
-                    GetInformation(array7);
+                    ComPortWrite(array8, 0, 4);
+                    GetInformation(array6);
                 }
             }
             else if (DeviceList.SelectedIndex == 5)
@@ -864,8 +856,7 @@ namespace HPUpdate
             array2[5] = 53;
             array2[6] = 50;
             array2[7] = 52;
-            var argpid = array2;
-            if (!GetInformation(argpid))
+            if (!GetInformation(array2))
             {
                 MessageBox.Show("The device is in MFG mode.", "Warning",
                     MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
@@ -885,8 +876,7 @@ namespace HPUpdate
             array2[5] = 49;
             array2[6] = 51;
             array2[7] = 57;
-            var argpid = array2;
-            if (!GetInformation(argpid))
+            if (!GetInformation(array2))
             {
                 MessageBox.Show("The device is in MFG mode.", "Warning",
                     MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
@@ -907,8 +897,7 @@ namespace HPUpdate
             array[5] = 57;
             array[6] = 53;
             array[7] = 54;
-            var argpid = array;
-            if (!GetInformation(argpid))
+            if (!GetInformation(array))
             {
                 MessageBox.Show("Cannot confirm device firmware.", "Warning",
                     MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
@@ -928,8 +917,7 @@ namespace HPUpdate
             array2[5] = 66;
             array2[6] = 51;
             array2[7] = 57;
-            var argpid = array2;
-            if (!GetInformation(argpid))
+            if (!GetInformation(array2))
             {
                 MessageBox.Show("The device is in MFG mode.", "Warning", MessageBoxButtons.OK,
                     MessageBoxIcon.Exclamation);
@@ -1738,9 +1726,8 @@ namespace HPUpdate
         /// </summary>
         private bool CheckComPortBuffSize(int BuffSize, int TimeOut, bool Show)
         {
-            double num = Module1.clock();
-            double num2 = TimeOut;
-            while (Module1.clock() - num <= num2)
+            double start = Module1.clock();
+            while (Module1.clock() - start <= TimeOut)
             {
                 Application.DoEvents();
                 if (serialPort.BytesToRead >= BuffSize)
@@ -2106,14 +2093,14 @@ namespace HPUpdate
         /// </summary>
         private unsafe bool Ispprogcmd(System.IO.Ports.SerialPort port, sbyte* buff)
         {
-            var background = new byte[3];
+            var pageCommand = new byte[3];
             var array = new byte[3];
             var array2 = new byte[1];
             var buffer = new byte[3];
             var buffer2 = new byte[256];
-            background[0] = 1;
-            background[1] = 85;
-            background[2] = 170;
+            pageCommand[0] = 1;
+            pageCommand[1] = 85;
+            pageCommand[2] = 170;
             if (!port.IsOpen)
             {
                 port.Open();
@@ -2134,10 +2121,10 @@ namespace HPUpdate
                     var addrHigh = (byte)(num >> 16);
                     var addrMid = (byte)(num >> 8);
                     var addrLow = (byte)num;
-                    var array3 = (sbyte*)(buff + num);
+                    var array3 = buff + num;
                     while (true)
                     {
-                        ComPortWrite(background, 0, 3);
+                        ComPortWrite(pageCommand, 0, 3);
                         buffer[0] = addrHigh;
                         buffer[1] = addrMid;
                         buffer[2] = addrLow;
@@ -2191,10 +2178,10 @@ namespace HPUpdate
                 var pageHigh = (byte)(num4 >> 16);
                 var pageMid = (byte)(num4 >> 8);
                 var pageLow = (byte)num4;
-                var array4 = (sbyte*)(buff + num4);
+                var array4 = buff + num4;
                 while (true)
                 {
-                    ComPortWrite(background, 0, 3);
+                    ComPortWrite(pageCommand, 0, 3);
                     array[0] = pageHigh;
                     array[1] = pageMid;
                     array[2] = pageLow;
@@ -2259,7 +2246,7 @@ namespace HPUpdate
                 int num2 = 0;
                 byte addrHigh = (byte)(num >> 8);
                 byte addrLow = (byte)num;
-                sbyte* array5 = (sbyte*)(buff + num);
+                sbyte* array5 = buff + num;
 
                 while (true)
                 {
@@ -2543,7 +2530,7 @@ namespace HPUpdate
         }
 
         /// <summary>
-        /// Reads the product ID text with 29,73,2 at 9600 and compares it with expression. On any
+        /// Reads the product ID text with 29,73,2 at 9600 and compares it with expectedPid. On any
         /// difference, including no reply, four records are written and a 4-byte acknowledgement is
         /// awaited; its content is not checked. The four records share a 13-byte prefix, followed
         /// by an index byte 0–3 and the payload.
@@ -2651,7 +2638,7 @@ namespace HPUpdate
                 0
             };
             var array5 = new byte[4];
-            var expression = "PID:3239";
+            var expectedPid = "PID:3239";
             array[0] = 29;
             array[1] = 73;
             array[2] = 2;
@@ -2672,7 +2659,7 @@ namespace HPUpdate
 
             // The comparison is exact and ordinal, so a reply with extra or missing bytes also
             // triggers the rewrite.
-            if (text != expression)
+            if (text != expectedPid)
             {
                 ComPortWrite(array2, 0, array2.Length);
                 ComPortWrite(array3, 0, array3.Length);
@@ -2797,7 +2784,7 @@ namespace HPUpdate
                 0
             };
             var array5 = new byte[4];
-            var expression = "PID:5039";
+            var expectedPid = "PID:5039";
             array[0] = 29;
             array[1] = 73;
             array[2] = 2;
@@ -2816,7 +2803,7 @@ namespace HPUpdate
                 text = Encoding.ASCII.GetString(array6);
             }
 
-            if (text != expression)
+            if (text != expectedPid)
             {
                 ComPortWrite(array2, 0, array2.Length);
                 ComPortWrite(array3, 0, array3.Length);
@@ -2941,7 +2928,7 @@ namespace HPUpdate
                 0
             };
             var array5 = new byte[4];
-            var expression = "PID:0B39";
+            var expectedPid = "PID:0B39";
             array[0] = 29;
             array[1] = 73;
             array[2] = 2;
@@ -2960,7 +2947,7 @@ namespace HPUpdate
                 text = Encoding.ASCII.GetString(array6);
             }
 
-            if (text != expression)
+            if (text != expectedPid)
             {
                 ComPortWrite(array2, 0, array2.Length);
                 ComPortWrite(array3, 0, array3.Length);
@@ -3444,7 +3431,7 @@ namespace HPUpdate
             {
                 do
                 {
-                    *(sbyte*)(i3 + cVFDReadBuff) = (sbyte)(array5[i3]);
+                    cVFDReadBuff[i3] = (sbyte)array5[i3];
                     i3++;
                 } while (i3 < array5.Length);
             }
@@ -3477,7 +3464,6 @@ namespace HPUpdate
             output[1] = 73;
             output[2] = 169;
             output[3] = 4;
-            output[4] = 0;
             output[4] = (byte)cp_number;
             if (!serialPort.IsOpen)
             {
@@ -3519,7 +3505,6 @@ namespace HPUpdate
             output[1] = 73;
             output[2] = 169;
             output[3] = 5;
-            output[4] = 0;
             output[4] = (byte)cm_number;
             if (!serialPort.IsOpen)
             {
@@ -3564,8 +3549,6 @@ namespace HPUpdate
             array[1] = 73;
             array[2] = 169;
             array[3] = 7;
-            array[4] = 1;
-            array[5] = 0;
             output[0] = 0;
             output[1] = 0;
             array[4] = (byte)lineindex;
