@@ -2094,10 +2094,9 @@ namespace HPUpdate
         private unsafe bool Ispprogcmd(System.IO.Ports.SerialPort port, sbyte* buff)
         {
             var pageCommand = new byte[3];
-            var array = new byte[3];
-            var array2 = new byte[1];
-            var buffer = new byte[3];
-            var buffer2 = new byte[256];
+            var address = new byte[3];
+            var reply = new byte[1];
+            var page = new byte[256];
             pageCommand[0] = 1;
             pageCommand[1] = 85;
             pageCommand[2] = 170;
@@ -2113,45 +2112,45 @@ namespace HPUpdate
                 // For TD620, pages run from 261888 (0x3FF00) down to 8192. That is (261888 − 8192)
                 // / 256 + 1 = 992 pages, which with progress starting at 1 matches the Maximum of
                 // 993 set in UpdateLM900. buff must cover offsets up to 262143.
-                var num = 261888;
+                var td620Offset = 261888;
                 do
                 {
-                    var num2 = 0;
+                    var attempts = 0;
                     // The address is split big-endian. For example, 261888 gives 0x03, 0xFF, 0x00.
-                    var addrHigh = (byte)(num >> 16);
-                    var addrMid = (byte)(num >> 8);
-                    var addrLow = (byte)num;
-                    var array3 = buff + num;
+                    var addrHigh = (byte)(td620Offset >> 16);
+                    var addrMid = (byte)(td620Offset >> 8);
+                    var addrLow = (byte)td620Offset;
+                    var source = buff + td620Offset;
                     while (true)
                     {
                         ComPortWrite(pageCommand, 0, 3);
-                        buffer[0] = addrHigh;
-                        buffer[1] = addrMid;
-                        buffer[2] = addrLow;
-                        ComPortWrite(buffer, 0, 3);
-                        var num3 = 0;
+                        address[0] = addrHigh;
+                        address[1] = addrMid;
+                        address[2] = addrLow;
+                        ComPortWrite(address, 0, 3);
+                        var index = 0;
                         do
                         {
-                            buffer2[num3] = (byte)(array3[num3]);
-                            num3++;
-                        } while (num3 < 256);
+                            page[index] = (byte)(source[index]);
+                            index++;
+                        } while (index < 256);
 
                         // The page is written with port.Write directly, so no drain wait follows
                         // it. Only the acknowledgement wait does.
-                        port.Write(buffer2, 0, 256);
+                        port.Write(page, 0, 256);
                         if (CheckComPortBuffSize(1, 3000, Show: false))
                         {
-                            port.Read(array2, 0, 1);
-                            if (array2[0] == 170)
+                            port.Read(reply, 0, 1);
+                            if (reply[0] == 170)
                             {
                                 break;
                             }
                         }
 
                         // Each retry resends the header, the address and the full page.
-                        num2++;
+                        attempts++;
                         // Three failed attempts on any one page end the whole update.
-                        if (num2 == 3)
+                        if (attempts == 3)
                         {
                             MessageBox.Show(
                                 "Error has occurred during the upgrade process on this device.  Once the device has been restarted, please retry the upgrade process with check Ignore upgrade Firmware Error.");
@@ -2161,8 +2160,8 @@ namespace HPUpdate
                     }
 
                     FUprogressBar.Value = FUprogressBar.Value + 1;
-                    num -= 256;
-                } while (num > 7936);
+                    td620Offset -= 256;
+                } while (td620Offset > 7936);
 
                 port.Close();
                 return true;
@@ -2171,40 +2170,40 @@ namespace HPUpdate
             // For the other models, pages run from 524032 (0x7FF00) down to 16384. That is (524032
             // − 16384) / 256 + 1 = 1984 pages, matching the Maximum of 1985. buff must cover
             // offsets up to 524287.
-            var num4 = 524032;
+            var offset = 524032;
             do
             {
-                var num5 = 0;
-                var pageHigh = (byte)(num4 >> 16);
-                var pageMid = (byte)(num4 >> 8);
-                var pageLow = (byte)num4;
-                var array4 = buff + num4;
+                var attempts = 0;
+                var pageHigh = (byte)(offset >> 16);
+                var pageMid = (byte)(offset >> 8);
+                var pageLow = (byte)offset;
+                var source = buff + offset;
                 while (true)
                 {
                     ComPortWrite(pageCommand, 0, 3);
-                    array[0] = pageHigh;
-                    array[1] = pageMid;
-                    array[2] = pageLow;
-                    ComPortWrite(array, 0, 3);
-                    var num6 = 0;
+                    address[0] = pageHigh;
+                    address[1] = pageMid;
+                    address[2] = pageLow;
+                    ComPortWrite(address, 0, 3);
+                    var index = 0;
                     do
                     {
-                        buffer2[num6] = (byte)(array4[num6]);
-                        num6++;
-                    } while (num6 < 256);
+                        page[index] = (byte)(source[index]);
+                        index++;
+                    } while (index < 256);
 
-                    port.Write(buffer2, 0, 256);
+                    port.Write(page, 0, 256);
                     if (CheckComPortBuffSize(1, 3000, Show: false))
                     {
-                        port.Read(array2, 0, 1);
-                        if (array2[0] == 170)
+                        port.Read(reply, 0, 1);
+                        if (reply[0] == 170)
                         {
                             break;
                         }
                     }
 
-                    num5++;
-                    if (num5 == 3)
+                    attempts++;
+                    if (attempts == 3)
                     {
                         MessageBox.Show(
                             "Error has occurred during the upgrade process on this device.  Once the device has been restarted, please retry the upgrade process with check Ignore upgrade Firmware Error.");
@@ -2214,8 +2213,8 @@ namespace HPUpdate
                 }
 
                 FUprogressBar.Value = FUprogressBar.Value + 1;
-                num4 -= 256;
-            } while (num4 > 16128);
+                offset -= 256;
+            } while (offset > 16128);
 
             port.Close();
             return true;
@@ -2223,13 +2222,13 @@ namespace HPUpdate
 
         private unsafe bool IspLD960progcmd(System.IO.Ports.SerialPort port, sbyte* buff)
         {
-            byte[] array = new byte[3];
-            byte[] array2 = new byte[3];
-            byte[] array3 = new byte[1];
-            byte[] array4 = new byte[256];
-            array[0] = 1;
-            array[1] = 85;
-            array[2] = 170;
+            byte[] pageCommand = new byte[3];
+            byte[] address = new byte[3];
+            byte[] reply = new byte[1];
+            byte[] page = new byte[256];
+            pageCommand[0] = 1;
+            pageCommand[1] = 85;
+            pageCommand[2] = 170;
             if (!port.IsOpen)
             {
                 port.Open();
@@ -2240,42 +2239,42 @@ namespace HPUpdate
             // Pages run from 65280 (0xFF00) down to 4096. That is (65280 − 4096) / 256 + 1 = 240
             // pages, matching the Maximum of 241 set in UpdateLD960New. buff must cover offsets up
             // to 65535.
-            int num = 65280;
+            int offset = 65280;
             do
             {
-                int num2 = 0;
-                byte addrHigh = (byte)(num >> 8);
-                byte addrLow = (byte)num;
-                sbyte* array5 = buff + num;
+                int attempts = 0;
+                byte addrHigh = (byte)(offset >> 8);
+                byte addrLow = (byte)offset;
+                sbyte* source = buff + offset;
 
                 while (true)
                 {
-                    ComPortWrite(array, 0, 3);
+                    ComPortWrite(pageCommand, 0, 3);
                     // The address goes out as three bytes with a zero first byte. For example,
                     // 65280 gives 0x00, 0xFF, 0x00.
-                    array2[0] = 0;
-                    array2[1] = addrHigh;
-                    array2[2] = addrLow;
-                    ComPortWrite(array2, 0, 3);
-                    int num3 = 0;
+                    address[0] = 0;
+                    address[1] = addrHigh;
+                    address[2] = addrLow;
+                    ComPortWrite(address, 0, 3);
+                    int index = 0;
                     do
                     {
-                        array4[num3] = (byte)(array5[num3]);
-                        num3++;
-                    } while (num3 < 256);
+                        page[index] = (byte)(source[index]);
+                        index++;
+                    } while (index < 256);
 
-                    port.Write(array4, 0, 256);
+                    port.Write(page, 0, 256);
                     if (CheckComPortBuffSize(1, 3000, Show: false))
                     {
-                        port.Read(array3, 0, 1);
-                        if (array3[0] == 170)
+                        port.Read(reply, 0, 1);
+                        if (reply[0] == 170)
                         {
                             break;
                         }
                     }
 
-                    num2++;
-                    if (num2 == 3)
+                    attempts++;
+                    if (attempts == 3)
                     {
                         MessageBox.Show(
                             "Error has occurred during the upgrade process on this device.  Once the device has been restarted, please retry the upgrade process with check Ignore upgrade Firmware Error."
@@ -2286,8 +2285,8 @@ namespace HPUpdate
                 }
 
                 FUprogressBar.Value = FUprogressBar.Value + 1;
-                num -= 256;
-            } while (num > 3840);
+                offset -= 256;
+            } while (offset > 3840);
 
             port.Close();
             return true;
