@@ -2321,21 +2321,21 @@ namespace HPUpdate
                 {
                     if (Ispprogcmd(serialPort, firmbuff))
                     {
-                        var array = new byte[3];
-                        var array2 = new byte[1];
-                        array[0] = 5;
-                        array[1] = 85;
-                        array[2] = 170;
+                        var finishCommand = new byte[3];
+                        var reply = new byte[1];
+                        finishCommand[0] = 5;
+                        finishCommand[1] = 85;
+                        finishCommand[2] = 170;
                         if (!serialPort.IsOpen)
                         {
                             serialPort.Open();
                         }
 
-                        ComPortWrite(array, 0, 3);
+                        ComPortWrite(finishCommand, 0, 3);
                         if (CheckComPortBuffSize(1, 2000, Show: true))
                         {
-                            serialPort.Read(array2, 0, 1);
-                            if (array2[0] == 170)
+                            serialPort.Read(reply, 0, 1);
+                            if (reply[0] == 170)
                             {
                                 serialPort.Close();
                                 serialPort.BaudRate = 9600;
@@ -2378,21 +2378,21 @@ namespace HPUpdate
                     {
                         if (Ispprogcmd(serialPort, firmbuff))
                         {
-                            var array3 = new byte[3];
-                            var array4 = new byte[1];
-                            array3[0] = 5;
-                            array3[1] = 85;
-                            array3[2] = 170;
+                            var finishCommand = new byte[3];
+                            var reply = new byte[1];
+                            finishCommand[0] = 5;
+                            finishCommand[1] = 85;
+                            finishCommand[2] = 170;
                             if (!serialPort.IsOpen)
                             {
                                 serialPort.Open();
                             }
 
-                            ComPortWrite(array3, 0, 3);
+                            ComPortWrite(finishCommand, 0, 3);
                             if (CheckComPortBuffSize(1, 2000, Show: true))
                             {
-                                serialPort.Read(array4, 0, 1);
-                                if (array4[0] == 170)
+                                serialPort.Read(reply, 0, 1);
+                                if (reply[0] == 170)
                                 {
                                     serialPort.Close();
                                     serialPort.BaudRate = 9600;
@@ -2439,19 +2439,19 @@ namespace HPUpdate
                 {
                     if (IspLD960progcmd(serialPort, firmbuff))
                     {
-                        var array = new byte[3];
-                        var array2 = new byte[1];
-                        array[0] = 5;
-                        array[1] = 85;
-                        array[2] = 170;
+                        var finishCommand = new byte[3];
+                        var reply = new byte[1];
+                        finishCommand[0] = 5;
+                        finishCommand[1] = 85;
+                        finishCommand[2] = 170;
                         // Open is called unconditionally. This works because IspLD960progcmd
                         // closes the port before each of its normal returns.
                         serialPort.Open();
-                        ComPortWrite(array, 0, 3);
+                        ComPortWrite(finishCommand, 0, 3);
                         if (CheckComPortBuffSize(1, 2000, Show: true))
                         {
-                            serialPort.Read(array2, 0, 1);
-                            if (array2[0] == 170)
+                            serialPort.Read(reply, 0, 1);
+                            if (reply[0] == 170)
                             {
                                 serialPort.Close();
                                 serialPort.BaudRate = 9600;
@@ -2487,17 +2487,17 @@ namespace HPUpdate
                     {
                         if (IspLD960progcmd(serialPort, firmbuff))
                         {
-                            var array3 = new byte[3];
-                            var array4 = new byte[1];
-                            array3[0] = 5;
-                            array3[1] = 85;
-                            array3[2] = 170;
+                            var finishCommand = new byte[3];
+                            var reply = new byte[1];
+                            finishCommand[0] = 5;
+                            finishCommand[1] = 85;
+                            finishCommand[2] = 170;
                             serialPort.Open();
-                            ComPortWrite(array3, 0, 3);
+                            ComPortWrite(finishCommand, 0, 3);
                             if (CheckComPortBuffSize(1, 2000, Show: true))
                             {
-                                serialPort.Read(array4, 0, 1);
-                                if (array4[0] == 170)
+                                serialPort.Read(reply, 0, 1);
+                                if (reply[0] == 170)
                                 {
                                     serialPort.Close();
                                     serialPort.BaudRate = 9600;
@@ -2538,8 +2538,8 @@ namespace HPUpdate
         {
             Module1.Sleep(1000u);
             serialPort.BaudRate = 9600;
-            var array = new byte[3];
-            var array2 = new byte[18]
+            var query = new byte[3];
+            var vidRecord = new byte[18]
             {
                 29,
                 72,
@@ -2560,7 +2560,7 @@ namespace HPUpdate
                 70,
                 48
             };
-            var array3 = new byte[18]
+            var pidRecord = new byte[18]
             {
                 29,
                 72,
@@ -2581,7 +2581,7 @@ namespace HPUpdate
                 51,
                 57
             };
-            var array4 = new byte[21]
+            var patternRecord = new byte[21]
             {
                 29,
                 72,
@@ -2605,7 +2605,7 @@ namespace HPUpdate
                 48,
                 0
             };
-            var buff = new byte[28]
+            var interfaceRecord = new byte[28]
             {
                 29,
                 72,
@@ -2636,37 +2636,37 @@ namespace HPUpdate
                 68,
                 0
             };
-            var array5 = new byte[4];
+            var acknowledgement = new byte[4];
             var expectedPid = "PID:3239";
-            array[0] = 29;
-            array[1] = 73;
-            array[2] = 2;
+            query[0] = 29;
+            query[1] = 73;
+            query[2] = 2;
             if (!serialPort.IsOpen)
             {
                 serialPort.Open();
             }
 
             ClearComPortBuff();
-            ComPortWrite(array, 0, 3);
+            ComPortWrite(query, 0, 3);
             var text = "";
             if (CheckComPortBuffSize(8, 1000, Show: false))
             {
-                var array6 = new byte[serialPort.BytesToRead];
-                serialPort.Read(array6, 0, array6.Length);
-                text = Encoding.ASCII.GetString(array6);
+                var answer = new byte[serialPort.BytesToRead];
+                serialPort.Read(answer, 0, answer.Length);
+                text = Encoding.ASCII.GetString(answer);
             }
 
             // The comparison is exact and ordinal, so a reply with extra or missing bytes also
             // triggers the rewrite.
             if (text != expectedPid)
             {
-                ComPortWrite(array2, 0, array2.Length);
-                ComPortWrite(array3, 0, array3.Length);
-                ComPortWrite(array4, 0, array4.Length);
-                ComPortWrite(buff, 0, buff.Length);
+                ComPortWrite(vidRecord, 0, vidRecord.Length);
+                ComPortWrite(pidRecord, 0, pidRecord.Length);
+                ComPortWrite(patternRecord, 0, patternRecord.Length);
+                ComPortWrite(interfaceRecord, 0, interfaceRecord.Length);
                 if (CheckComPortBuffSize(4, 2000, Show: false))
                 {
-                    serialPort.Read(array5, 0, 4);
+                    serialPort.Read(acknowledgement, 0, 4);
                 }
                 else
                 {
@@ -2685,8 +2685,8 @@ namespace HPUpdate
         {
             Module1.Sleep(1000u);
             serialPort.BaudRate = 9600;
-            var array = new byte[3];
-            var array2 = new byte[18]
+            var query = new byte[3];
+            var vidRecord = new byte[18]
             {
                 29,
                 72,
@@ -2707,7 +2707,7 @@ namespace HPUpdate
                 70,
                 48
             };
-            var array3 = new byte[18]
+            var pidRecord = new byte[18]
             {
                 29,
                 72,
@@ -2728,7 +2728,7 @@ namespace HPUpdate
                 51,
                 57
             };
-            var array4 = new byte[20]
+            var patternRecord = new byte[20]
             {
                 29,
                 72,
@@ -2751,7 +2751,7 @@ namespace HPUpdate
                 48,
                 0
             };
-            var buff = new byte[28]
+            var interfaceRecord = new byte[28]
             {
                 29,
                 72,
@@ -2782,35 +2782,35 @@ namespace HPUpdate
                 68,
                 0
             };
-            var array5 = new byte[4];
+            var acknowledgement = new byte[4];
             var expectedPid = "PID:5039";
-            array[0] = 29;
-            array[1] = 73;
-            array[2] = 2;
+            query[0] = 29;
+            query[1] = 73;
+            query[2] = 2;
             if (!serialPort.IsOpen)
             {
                 serialPort.Open();
             }
 
             ClearComPortBuff();
-            ComPortWrite(array, 0, 3);
+            ComPortWrite(query, 0, 3);
             var text = "";
             if (CheckComPortBuffSize(8, 1000, Show: false))
             {
-                var array6 = new byte[serialPort.BytesToRead];
-                serialPort.Read(array6, 0, array6.Length);
-                text = Encoding.ASCII.GetString(array6);
+                var answer = new byte[serialPort.BytesToRead];
+                serialPort.Read(answer, 0, answer.Length);
+                text = Encoding.ASCII.GetString(answer);
             }
 
             if (text != expectedPid)
             {
-                ComPortWrite(array2, 0, array2.Length);
-                ComPortWrite(array3, 0, array3.Length);
-                ComPortWrite(array4, 0, array4.Length);
-                ComPortWrite(buff, 0, buff.Length);
+                ComPortWrite(vidRecord, 0, vidRecord.Length);
+                ComPortWrite(pidRecord, 0, pidRecord.Length);
+                ComPortWrite(patternRecord, 0, patternRecord.Length);
+                ComPortWrite(interfaceRecord, 0, interfaceRecord.Length);
                 if (CheckComPortBuffSize(4, 2000, Show: false))
                 {
-                    serialPort.Read(array5, 0, 4);
+                    serialPort.Read(acknowledgement, 0, 4);
                 }
                 else
                 {
@@ -2829,8 +2829,8 @@ namespace HPUpdate
         {
             Module1.Sleep(1000u);
             serialPort.BaudRate = 9600;
-            var array = new byte[3];
-            var array2 = new byte[18]
+            var query = new byte[3];
+            var vidRecord = new byte[18]
             {
                 29,
                 72,
@@ -2851,7 +2851,7 @@ namespace HPUpdate
                 70,
                 48
             };
-            var array3 = new byte[18]
+            var pidRecord = new byte[18]
             {
                 29,
                 72,
@@ -2872,7 +2872,7 @@ namespace HPUpdate
                 51,
                 57
             };
-            var array4 = new byte[20]
+            var patternRecord = new byte[20]
             {
                 29,
                 72,
@@ -2895,7 +2895,7 @@ namespace HPUpdate
                 48,
                 0
             };
-            var buff = new byte[28]
+            var interfaceRecord = new byte[28]
             {
                 29,
                 72,
@@ -2926,35 +2926,35 @@ namespace HPUpdate
                 68,
                 0
             };
-            var array5 = new byte[4];
+            var acknowledgement = new byte[4];
             var expectedPid = "PID:0B39";
-            array[0] = 29;
-            array[1] = 73;
-            array[2] = 2;
+            query[0] = 29;
+            query[1] = 73;
+            query[2] = 2;
             if (!serialPort.IsOpen)
             {
                 serialPort.Open();
             }
 
             ClearComPortBuff();
-            ComPortWrite(array, 0, 3);
+            ComPortWrite(query, 0, 3);
             var text = "";
             if (CheckComPortBuffSize(8, 1000, Show: false))
             {
-                var array6 = new byte[serialPort.BytesToRead];
-                serialPort.Read(array6, 0, array6.Length);
-                text = Encoding.ASCII.GetString(array6);
+                var answer = new byte[serialPort.BytesToRead];
+                serialPort.Read(answer, 0, answer.Length);
+                text = Encoding.ASCII.GetString(answer);
             }
 
             if (text != expectedPid)
             {
-                ComPortWrite(array2, 0, array2.Length);
-                ComPortWrite(array3, 0, array3.Length);
-                ComPortWrite(array4, 0, array4.Length);
-                ComPortWrite(buff, 0, buff.Length);
+                ComPortWrite(vidRecord, 0, vidRecord.Length);
+                ComPortWrite(pidRecord, 0, pidRecord.Length);
+                ComPortWrite(patternRecord, 0, patternRecord.Length);
+                ComPortWrite(interfaceRecord, 0, interfaceRecord.Length);
                 if (CheckComPortBuffSize(4, 2000, Show: false))
                 {
-                    serialPort.Read(array5, 0, 4);
+                    serialPort.Read(acknowledgement, 0, 4);
                 }
                 else
                 {
