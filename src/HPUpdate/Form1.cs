@@ -2980,7 +2980,7 @@ namespace HPUpdate
             FUprogressBar.Step = 1;
             FUprogressBar.Minimum = 1;
             var buffer = new byte[3];
-            var array = new byte[1];
+            var reply = new byte[1];
             // The starting rate is saved so that every exit can restore it before closing the
             // port.
             var baudRate = serialPort.BaudRate;
@@ -2993,12 +2993,12 @@ namespace HPUpdate
             }
 
             ClearComPortBuff();
-            var num = 0;
+            var index = 0;
             do
             {
-                ComPortWrite(buffer, num, 1);
-                num++;
-            } while (num < 2);
+                ComPortWrite(buffer, index, 1);
+                index++;
+            } while (index < 2);
 
             Module1.Sleep(300u);
             serialPort.BaudRate = 115200;
@@ -3014,7 +3014,7 @@ namespace HPUpdate
                 return false;
             }
 
-            serialPort.Read(array, 0, 1);
+            serialPort.Read(reply, 0, 1);
             if (!CheckComPortBuffSize(1, 30000, Show: false))
             {
                 serialPort.BaudRate = baudRate;
@@ -3028,10 +3028,10 @@ namespace HPUpdate
 
             ClearComPortBuff();
             Module1.Sleep(200u);
-            var num2 = 0;
+            var offset = 0;
             do
             {
-                ComPortWrite(readunicodedata, num2, 256);
+                ComPortWrite(readunicodedata, offset, 256);
                 if (!CheckComPortBuffSize(1, 15000, Show: false))
                 {
                     serialPort.BaudRate = baudRate;
@@ -3043,15 +3043,15 @@ namespace HPUpdate
                     return false;
                 }
 
-                serialPort.Read(array, 0, 1);
+                serialPort.Read(reply, 0, 1);
                 // Any reply byte lets the next block go, but only a 170 advances the bar.
-                if (array[0] == 170)
+                if (reply[0] == 170)
                 {
                     FUprogressBar.PerformStep();
                 }
 
-                num2 += 256;
-            } while (num2 < 2097152);
+                offset += 256;
+            } while (offset < 2097152);
 
             serialPort.BaudRate = baudRate;
             if (serialPort.IsOpen)
@@ -3073,7 +3073,7 @@ namespace HPUpdate
             FUprogressBar.Minimum = 1;
             FUprogressBar.Step = 1;
             var buffer = new byte[3];
-            var array = new byte[1];
+            var reply = new byte[1];
             var baudRate = serialPort.BaudRate;
             buffer[0] = 28;
             buffer[1] = 188;
@@ -3084,12 +3084,12 @@ namespace HPUpdate
             }
 
             ClearComPortBuff();
-            var num = 0;
+            var index = 0;
             do
             {
-                ComPortWrite(buffer, num, 1);
-                num++;
-            } while (num < 2);
+                ComPortWrite(buffer, index, 1);
+                index++;
+            } while (index < 2);
 
             Module1.Sleep(800u);
             serialPort.BaudRate = 115200;
@@ -3105,7 +3105,7 @@ namespace HPUpdate
                 return false;
             }
 
-            serialPort.Read(array, 0, 1);
+            serialPort.Read(reply, 0, 1);
             if (!CheckComPortBuffSize(1, 20000, Show: true))
             {
                 serialPort.BaudRate = baudRate;
@@ -3119,10 +3119,10 @@ namespace HPUpdate
 
             ClearComPortBuff();
             Module1.Sleep(200u);
-            var num2 = 0;
+            var offset = 0;
             do
             {
-                ComPortWrite(readcodepagelistdata, num2, 256);
+                ComPortWrite(readcodepagelistdata, offset, 256);
                 if (!CheckComPortBuffSize(1, 15000, Show: true))
                 {
                     serialPort.BaudRate = baudRate;
@@ -3134,14 +3134,14 @@ namespace HPUpdate
                     return false;
                 }
 
-                serialPort.Read(array, 0, 1);
-                if (array[0] == 170)
+                serialPort.Read(reply, 0, 1);
+                if (reply[0] == 170)
                 {
                     FUprogressBar.PerformStep();
                 }
 
-                num2 += 256;
-            } while (num2 < 15360);
+                offset += 256;
+            } while (offset < 15360);
 
             serialPort.BaudRate = baudRate;
             if (serialPort.IsOpen)
@@ -3164,16 +3164,16 @@ namespace HPUpdate
             FUprogressBar.Step = 1;
             FUprogressBar.Minimum = 1;
             var buffer = new byte[4];
-            var array = new byte[1];
+            var reply = new byte[1];
             var baudRate = serialPort.BaudRate;
             buffer[0] = 28;
             buffer[1] = 189;
             buffer[2] = 0;
             buffer[3] = 170;
-            var num = 0;
+            var table = 0;
             do
             {
-                switch (num)
+                switch (table)
                 {
                 case 0:
                 {
@@ -3260,12 +3260,12 @@ namespace HPUpdate
                 }
 
                 ClearComPortBuff();
-                var num17 = 0;
+                var index = 0;
                 do
                 {
-                    ComPortWrite(buffer, num17, 1);
-                    num17++;
-                } while (num17 < 3);
+                    ComPortWrite(buffer, index, 1);
+                    index++;
+                } while (index < 3);
 
                 Module1.Sleep(300u);
                 serialPort.BaudRate = 115200;
@@ -3299,10 +3299,10 @@ namespace HPUpdate
                 }
 
                 ClearComPortBuff();
-                var num18 = 0;
+                var offset = 0;
                 do
                 {
-                    ComPortWrite(tableData, num18, 256);
+                    ComPortWrite(tableData, offset, 256);
                     if (!CheckComPortBuffSize(1, 2000, Show: true))
                     {
                         serialPort.BaudRate = baudRate;
@@ -3314,14 +3314,14 @@ namespace HPUpdate
                         return false;
                     }
 
-                    serialPort.Read(array, 0, 1);
-                    if (array[0] == 170)
+                    serialPort.Read(reply, 0, 1);
+                    if (reply[0] == 170)
                     {
                         FUprogressBar.PerformStep();
                     }
 
-                    num18 += 256;
-                } while (num18 < 49152);
+                    offset += 256;
+                } while (offset < 49152);
 
                 // The rate is restored after each table, so the next table starts its handshake at
                 // the saved rate.
@@ -3332,8 +3332,8 @@ namespace HPUpdate
                 }
 
                 Module1.Sleep(500u);
-                num++;
-            } while (num < 4);
+                table++;
+            } while (table < 4);
 
             return true;
         }
