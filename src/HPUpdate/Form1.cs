@@ -1283,45 +1283,45 @@ namespace HPUpdate
                     isptest = true;
                 }
 
-                var array = new byte[13];
-                var array2 = new byte[1];
+                var command = new byte[13];
+                var reply = new byte[1];
                 ClearComPortBuff();
-                array[0] = 27;
-                array[1] = 204;
-                array[2] = 221;
-                array[3] = 76;
-                array[4] = 65;
-                array[5] = 66;
-                array[6] = 65;
-                array[7] = 85;
-                array[8] = 76;
-                array[9] = 65;
-                array[10] = 66;
-                array[11] = 65;
-                array[12] = 85;
-                ComPortWrite(array, 0, 13);
-                // Only the first four bytes of array are overwritten and sent. The remaining bytes
+                command[0] = 27;
+                command[1] = 204;
+                command[2] = 221;
+                command[3] = 76;
+                command[4] = 65;
+                command[5] = 66;
+                command[6] = 65;
+                command[7] = 85;
+                command[8] = 76;
+                command[9] = 65;
+                command[10] = 66;
+                command[11] = 65;
+                command[12] = 85;
+                ComPortWrite(command, 0, 13);
+                // Only the first four bytes of command are overwritten and sent. The remaining bytes
                 // of the earlier command stay in the buffer unused.
-                array[0] = 5;
-                array[1] = 6;
-                array[2] = 7;
-                array[3] = 8;
-                ComPortWrite(array, 0, 4);
+                command[0] = 5;
+                command[1] = 6;
+                command[2] = 7;
+                command[3] = 8;
+                ComPortWrite(command, 0, 4);
                 // The reply to the 5,6,7,8 sequence is optional. If nothing arrives in the window,
                 // the flow goes straight on to the 19200 stage. If a byte does arrive, it must be
                 // 9, and 170 is then sent.
                 if (CheckComPortBuffSize(1, 3000, Show: false))
                 {
-                    serialPort.Read(array2, 0, 1);
-                    if (array2[0] != 9)
+                    serialPort.Read(reply, 0, 1);
+                    if (reply[0] != 9)
                     {
                         MessageBox.Show(
                             "There was a connection error with the VFD.  Once the device has been restarted, please retry the upgrade process.");
                         return false;
                     }
 
-                    array[0] = 170;
-                    ComPortWrite(array, 0, 1);
+                    command[0] = 170;
+                    ComPortWrite(command, 0, 1);
                     CheckComPortBuffSize(1, 1000, Show: false);
                 }
 
@@ -1329,60 +1329,60 @@ namespace HPUpdate
                 // is ignored, so it only delays by up to 1000.
                 serialPort.BaudRate = 19200;
                 CheckComPortBuffSize(1, 1000, Show: false);
-                array[0] = 0;
-                array[1] = 85;
-                array[2] = 170;
-                ComPortWrite(array, 0, 3);
+                command[0] = 0;
+                command[1] = 85;
+                command[2] = 170;
+                ComPortWrite(command, 0, 3);
                 if (!CheckComPortBuffSize(1, 15000, Show: true))
                 {
                     return false;
                 }
 
-                serialPort.Read(array2, 0, 1);
+                serialPort.Read(reply, 0, 1);
                 // A first reply of 85 makes the 0,85,170 sequence go out a second time, with a
                 // longer wait. Either way, the reply that counts must be 170.
-                if (array2[0] == 85)
+                if (reply[0] == 85)
                 {
-                    ComPortWrite(array, 0, 3);
+                    ComPortWrite(command, 0, 3);
                     if (!CheckComPortBuffSize(1, 20000, Show: true))
                     {
                         return false;
                     }
 
-                    serialPort.Read(array2, 0, 1);
+                    serialPort.Read(reply, 0, 1);
                 }
 
-                if (array2[0] != 170)
+                if (reply[0] != 170)
                 {
                     MessageBox.Show(
                         "There was a connection error with the VFD.  Once the device has been restarted, please retry the upgrade process.");
                     return false;
                 }
 
-                var buffer = new byte[65536];
-                var num = 0;
+                var firmware = new byte[65536];
+                var index = 0;
                 // TempBin must point to at least 65536 readable bytes. All 64 KiB are copied even
                 // though only the first 64512 are sent.
-                while (num < 65536)
+                while (index < 65536)
                 {
-                    buffer[num] = (byte)TempBin[num];
-                    num++;
+                    firmware[index] = (byte)TempBin[index];
+                    index++;
                 }
 
-                var array3 = new byte[5];
-                var array4 = new byte[2];
+                var blockHeader = new byte[5];
+                var blockTrailer = new byte[2];
                 // In the block header, bytes 1 and 3 are the high bytes of the block's first and
                 // last offset. For 64000 = 0xFA00 byte 1 is 250, and for 64000 + 511 = 0xFBFF byte
                 // 3 is 251. Both drop by 2 for each 512-byte block and reach 0 and 1 for the block
                 // at offset 0.
-                array3[0] = 1;
-                array3[1] = 250;
-                array3[2] = 0;
-                array3[3] = 251;
-                array3[4] = 255;
-                array4[0] = 85;
-                array4[1] = 170;
-                var num2 = 64000;
+                blockHeader[0] = 1;
+                blockHeader[1] = 250;
+                blockHeader[2] = 0;
+                blockHeader[3] = 251;
+                blockHeader[4] = 255;
+                blockTrailer[0] = 85;
+                blockTrailer[1] = 170;
+                var offset = 64000;
                 FUprogressBar.Maximum = 64512;
                 FUprogressBar.Minimum = 0;
                 FUprogressBar.Value = 0;
@@ -1391,8 +1391,8 @@ namespace HPUpdate
                 // 64512 to 65535 of the image are never sent.
                 for (var i = 0; i <= 125; i++)
                 {
-                    ComPortWrite(array3, 0, 5);
-                    var num3 = 0;
+                    ComPortWrite(blockHeader, 0, 5);
+                    var position = 0;
                     do
                     {
                         FUprogressBar.Value = FUprogressBar.Value + 1;
@@ -1400,11 +1400,11 @@ namespace HPUpdate
                         // Each image byte goes out as its own write. ComPortWrite waits for the
                         // send buffer to drain every time, so one block is 512 drained single-byte
                         // writes.
-                        ComPortWrite(buffer, num3 + num2, 1);
-                        num3++;
-                    } while (num3 < 512);
+                        ComPortWrite(firmware, position + offset, 1);
+                        position++;
+                    } while (position < 512);
 
-                    ComPortWrite(array4, 0, 2);
+                    ComPortWrite(blockTrailer, 0, 2);
                     // Each block gets exactly one reply byte. Silence or any value other than 170
                     // ends the whole update, and no block is retried.
                     if (!CheckComPortBuffSize(1, 3000, Show: true))
@@ -1412,8 +1412,8 @@ namespace HPUpdate
                         return false;
                     }
 
-                    serialPort.Read(array2, 0, 1);
-                    if (array2[0] != 170)
+                    serialPort.Read(reply, 0, 1);
+                    if (reply[0] != 170)
                     {
                         MessageBox.Show(
                             "There was a connection error with the VFD.  Once the device has been restarted, please retry the upgrade process.");
@@ -1424,9 +1424,9 @@ namespace HPUpdate
                     // there. One more decrement would wrap the header bytes below zero.
                     if (i < 125)
                     {
-                        num2 -= 512;
-                        array3[1] = (byte)(array3[1] - 2u);
-                        array3[3] = (byte)(array3[3] - 2u);
+                        offset -= 512;
+                        blockHeader[1] = (byte)(blockHeader[1] - 2u);
+                        blockHeader[3] = (byte)(blockHeader[3] - 2u);
                     }
                 }
 
@@ -3458,7 +3458,7 @@ namespace HPUpdate
         public bool codepageSetvalue(int cp_number)
         {
             var output = new byte[5];
-            var array = new byte[1];
+            var reply = new byte[1];
             output[0] = 29;
             output[1] = 73;
             output[2] = 169;
@@ -3483,9 +3483,9 @@ namespace HPUpdate
             {
                 if (serialPort.BytesToRead > 0)
                 {
-                    serialPort.Read(array, 0, array.Length);
+                    serialPort.Read(reply, 0, reply.Length);
                     serialPort.Close();
-                    return array[0] == 170;
+                    return reply[0] == 170;
                 }
             }
 
@@ -3499,7 +3499,7 @@ namespace HPUpdate
         public bool commandmodeSetvalue(int cm_number)
         {
             var output = new byte[5];
-            var array = new byte[1];
+            var reply = new byte[1];
             output[0] = 29;
             output[1] = 73;
             output[2] = 169;
@@ -3524,9 +3524,9 @@ namespace HPUpdate
             {
                 if (serialPort.BytesToRead > 0)
                 {
-                    serialPort.Read(array, 0, array.Length);
+                    serialPort.Read(reply, 0, reply.Length);
                     serialPort.Close();
-                    return array[0] == 170;
+                    return reply[0] == 170;
                 }
             }
 
@@ -3541,17 +3541,17 @@ namespace HPUpdate
         /// </summary>
         public bool messageSetvalue(int lineindex, int type, byte[] data)
         {
-            var array = new byte[6];
+            var header = new byte[6];
             var output = new byte[2];
-            var array2 = new byte[10];
-            array[0] = 29;
-            array[1] = 73;
-            array[2] = 169;
-            array[3] = 7;
+            var reply = new byte[10];
+            header[0] = 29;
+            header[1] = 73;
+            header[2] = 169;
+            header[3] = 7;
             output[0] = 0;
             output[1] = 0;
-            array[4] = (byte)lineindex;
-            array[5] = (byte)type;
+            header[4] = (byte)lineindex;
+            header[5] = (byte)type;
             if (!serialPort.IsOpen)
             {
                 serialPort.Open();
@@ -3565,14 +3565,14 @@ namespace HPUpdate
                 } while (serialPort.BytesToRead > 0);
             }
 
-            serialPort.Write(array, 0, array.Length);
+            serialPort.Write(header, 0, header.Length);
             var t = DateTime.Now;
             while ((DateTime.Now - t).TotalMilliseconds <= 1000.0)
             {
                 if (serialPort.BytesToRead > 0)
                 {
-                    serialPort.Read(array2, 0, serialPort.BytesToRead);
-                    if (array2[0] == 170)
+                    serialPort.Read(reply, 0, serialPort.BytesToRead);
+                    if (reply[0] == 170)
                     {
                         serialPort.Write(data, 0, data.Length);
                         serialPort.Write(output, 0, output.Length);
@@ -3581,9 +3581,9 @@ namespace HPUpdate
                         {
                             if (serialPort.BytesToRead > 0)
                             {
-                                serialPort.Read(array2, 0, serialPort.BytesToRead);
+                                serialPort.Read(reply, 0, serialPort.BytesToRead);
                                 serialPort.Close();
-                                return array2[0] == 170;
+                                return reply[0] == 170;
                             }
                         }
 
